@@ -1,0 +1,5 @@
+namespace KayakAudioguide.Legacy;
+
+public class LegacyMainForm : Form1
+{
+}

@@ -49,7 +49,7 @@ namespace KayakAudioguide
                         {
                             string ruleId = root.GetProperty("ruleId").GetString() ?? "";
                             if (!string.IsNullOrWhiteSpace(ruleId))
-                                SelectRuleById(ruleId, centerMap: false); // déjà OK : surlignage sans recentrer
+                                SelectRuleById(ruleId, focusMap: false); // déjà OK : surlignage sans recentrer
                             break;
                         }
 
@@ -128,7 +128,7 @@ namespace KayakAudioguide
                     Lon = lon
                 });
 
-                ProjectStore.Save(_project, preserveRuleMp3Order: true);
+                ProjectStore.Save(_project);
                 PushRouteToMap(fitToBounds: false);
                 UpdateRouteLength();
                 UpdateRouteEta();
@@ -164,7 +164,7 @@ namespace KayakAudioguide
             }
 
             // 5. Sauvegarde et mise à jour carte/distance
-            ProjectStore.Save(_project, preserveRuleMp3Order: true);
+            ProjectStore.Save(_project);
             PushRouteToMap(fitToBounds: false);
             UpdateRouteLength();
             UpdateRouteEta();
@@ -311,7 +311,7 @@ namespace KayakAudioguide
             // Route points keep the exact dragged position; snapping applies only to audio points.
             rp.Lat = lat;
             rp.Lon = lon;
-            ProjectStore.Save(_project, preserveRuleMp3Order: true);
+            ProjectStore.Save(_project);
 
             // ✅ on recalcule longueur + encart temps parcours
             PushRouteToMap(fitToBounds: true);
@@ -347,7 +347,7 @@ namespace KayakAudioguide
             foreach (var p in _project.RoutePoints.OrderBy(x => x.Order))
                 p.Order = i++;
 
-            ProjectStore.Save(_project, preserveRuleMp3Order: true);
+            ProjectStore.Save(_project);
             PushRouteToMap(fitToBounds: true);
             UpdateRouteLength();
             UpdateRouteEta();
@@ -502,12 +502,12 @@ namespace KayakAudioguide
             };
 
             _project.Rules.Add(rule);
-            ProjectStore.Save(_project, preserveRuleMp3Order: true);
+            ProjectStore.Save(_project);
 
             RefreshRulesList();
             MapUpdateRule(rule);
 
-            SelectRuleById(rule.Id, centerMap: true);
+            SelectRuleById(rule.Id, focusMap: true);
         }
 
         private void MoveRuleById(string ruleId, double lat, double lon)
@@ -539,7 +539,7 @@ namespace KayakAudioguide
                 nudLon.Value = ClampDecimal((decimal)lon, nudLon.Minimum, nudLon.Maximum);
             }
 
-            ProjectStore.Save(_project, preserveRuleMp3Order: true);
+            ProjectStore.Save(_project);
             RefreshRulesList();
             MapUpdateRule(r);
         }
@@ -720,7 +720,7 @@ namespace KayakAudioguide
 
                 // The project is saved, and every list and map layer refreshed, whichever choice
                 // was applied.
-                ProjectStore.Save(_project, preserveRuleMp3Order: true);
+                ProjectStore.Save(_project);
                 RefreshMp3List();
                 RefreshMp3Checklist();
                 RefreshRulesList();

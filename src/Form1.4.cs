@@ -61,7 +61,7 @@ namespace KayakAudioguide
             if (lstRules.SelectedIndex < 0 || lstRules.SelectedIndex >= _project.Rules.Count) return;
 
             var rule = _project.Rules[lstRules.SelectedIndex];
-            SelectRuleById(rule.Id, centerMap: true);
+            SelectRuleById(rule.Id, focusMap: true);
         }
 
         private void btnDeletePoint_Click(object sender, EventArgs e)
@@ -71,7 +71,7 @@ namespace KayakAudioguide
 
         private void btnPreviewTts_Click(object sender, EventArgs e)
         {
-            _ = PreviewTtsAsync();
+            PreviewTtsAsync();
         }
 
         private void btnStopTts_Click(object sender, EventArgs e)
@@ -574,7 +574,7 @@ namespace KayakAudioguide
                 ResetTransferUI();
 
                 // Génération des fichiers projet avant l'envoi
-                BuildProjectDataFiles(generateTtsMessages: false);
+                BuildProjectDataFiles();
 
                 lblProgress.Text = "Recherche automatique du module...";
                 AppendLog("Recherche automatique du module...");

@@ -96,7 +96,7 @@ public partial class Form1 : Form
             // happen even when the user then cancels the save dialog.
             AgnProjectFileService.NormalizeEndRouteForProjectSave(_project);
             ProjectStore.Save(_project, createBackup: true);
-            BuildProjectDataFiles(forceWrite: true);
+            BuildProjectDataFiles();
 
             using var sfd = new SaveFileDialog
             {
@@ -165,7 +165,7 @@ public partial class Form1 : Form
             _selectedRuleId = null;
             btnApplyEdit.Enabled = false;
             PushProjectToMap();
-            PushRouteToMap(forceFit: true);
+            PushRouteToMap(fitToBounds: true);
             UpdateUiState();
 
             EndAgnOperation("Import AGN terminé ✅");
@@ -446,7 +446,7 @@ public partial class Form1 : Form
             _selectedRuleId = null;
             btnApplyEdit.Enabled = false;
             PushProjectToMap();
-            PushRouteToMap(forceFit: true);
+            PushRouteToMap(fitToBounds: true);
             UpdateUiState();
             // Saving right after loading writes project.json, so a project just created in a new
             // folder exists on disk.
@@ -625,7 +625,7 @@ public partial class Form1 : Form
         _selectedRuleId = null;
         btnApplyEdit.Enabled = false;
         PushProjectToMap();
-        PushRouteToMap(forceFit: true);
+        PushRouteToMap(fitToBounds: true);
         UpdateUiState();
         ProjectStore.Save(_project, createBackup: true);
     }

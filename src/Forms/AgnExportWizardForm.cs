@@ -219,7 +219,7 @@ namespace KayakAudioguide.Forms
             SaveMetadata();
             AgnProjectFileService.NormalizeEndRouteForProjectSave(_project);
             ProjectStore.Save(_project, true);
-            AgnProjectFileService.BuildProjectDataFiles(_project, writeSchema: true, writeMqttConfig: true);
+            AgnProjectFileService.BuildProjectDataFiles(_project);
             var report = await _agnService.ValidateExportAsync(_project.ProjectFolder);
             _txtValidation.Text =
                 $"MP3 valides: {report.Mp3.Valid.Count}{Environment.NewLine}" +
@@ -270,8 +270,8 @@ namespace KayakAudioguide.Forms
 
             AgnProjectFileService.NormalizeEndRouteForProjectSave(_project);
             ProjectStore.Save(_project, true);
-            AgnProjectFileService.BuildProjectDataFiles(_project, writeSchema: true, writeMqttConfig: true);
-            await _agnService.CreateAgnAsync(_project.ProjectFolder, sfd.FileName, openAfterCreation: true);
+            AgnProjectFileService.BuildProjectDataFiles(_project);
+            await _agnService.CreateAgnAsync(_project.ProjectFolder, sfd.FileName);
             // The path and result are set only after CreateAgnAsync completes. If it throws, the
             // form stays open with ExportedAgnPath unchanged.
             ExportedAgnPath = sfd.FileName;

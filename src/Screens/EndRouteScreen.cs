@@ -839,6 +839,26 @@ public sealed partial class EndRouteScreen : UserControl, IWizardScreen, IProjec
             .ToList();
     }
 
+    /// <summary>
+    /// Draws the route, then the end point with its radius while the notification is on and
+    /// placed (removed otherwise), and fits the map to both.
+    /// </summary>
+    private async Task SyncMapAsync()
+    {
+        var loadVersion = _projectLoadVersion;
+        var project = Project;
+        if (_disposed || IsDisposed || !_mapReady || project is null || webViewMap.CoreWebView2 is null)
+            return;
+
+        var endRoute = project.EndRouteNotification;
+        var route = JsonSerializer.Serialize(BuildRoutePayload(project));
+        var marker = endRoute is { Enabled: true, Latitude: not null, Longitude: not null }
+            ? "window.updateRule?.(" + JsonSerializer.Serialize(new { id = "end_route", name = endRoute.Name, lat = endRoute.Latitude, lon = endRoute.Longitude, radiusM = endRoute.RadiusMeters, status = "ok" }) + ");"
+            : "window.removeRule?.('end_route');";
+        await webViewMap.CoreWebView2.ExecuteScriptAsync($"window.drawReadonlyRoute?.({route}); window.setRoutePoints?.({route}); {marker}");
+        await FitMapAsync(loadVersion);
+    }
+
     private async Task FitMapAsync(int loadVersion)
     {
         if (_disposed || IsDisposed || loadVersion != _projectLoadVersion || webViewMap.CoreWebView2 is null)

@@ -143,7 +143,7 @@ namespace KayakAudioguide.Screens
 
                 // Saved once after all files are copied. If one import throws, earlier files are
                 // copied but the project is not saved.
-                ProjectStore.Save(project, backup: true);
+                ProjectStore.Save(project, createBackup: true);
                 RefreshMp3List(project);
                 UpdateButtonsState();
             }
@@ -187,7 +187,7 @@ namespace KayakAudioguide.Screens
                     DeleteMp3_RemoveFromProjectOnly(project, file);
                 }
 
-                ProjectStore.Save(project, backup: true);
+                ProjectStore.Save(project, createBackup: true);
                 RefreshMp3List(project);
                 UpdateButtonsState();
             }
@@ -558,7 +558,7 @@ namespace KayakAudioguide.Screens
                 var gain = (float)_nudTtsGain.Value / 100f;
                 TtsToMp3.GenerateMp3FromText(project, text, voice, rate, volume, gain);
 
-                ProjectStore.Save(project, backup: true);
+                ProjectStore.Save(project, createBackup: true);
                 RefreshMp3List(project);
 
                 MessageBox.Show("MP3 généré ✅", "TTS", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -189,7 +189,7 @@ namespace KayakAudioguide.Screens
             if (profile is not null)
             {
                 project.AlertProfileCode = profile.Code;
-                ProjectStore.Save(project, setLastProjectRoot: true);
+                ProjectStore.Save(project);
                 _session.SetCurrentProject(project);
             }
 
@@ -212,7 +212,7 @@ namespace KayakAudioguide.Screens
 
             project.TenantId = tenant.Id;
             project.TenantCode = tenant.Code;
-            ProjectStore.Save(project, setLastProjectRoot: true);
+            ProjectStore.Save(project);
             _session.SetCurrentProject(project);
             return tenant.Id;
         }

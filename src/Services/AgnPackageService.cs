@@ -10,7 +10,7 @@ public class AgnPackageService
     public AgnPackageReport? LastExportReport { get; private set; }
     public AgnPackageReport? LastImportReport { get; private set; }
 
-    public async Task CreateAgnAsync(string sourceProjectFolder, string outputAgnFile, bool normalizeEndRouteWithoutRecipients = false)
+    public async Task CreateAgnAsync(string sourceProjectFolder, string outputAgnFile, bool normalizeEndRouteWithoutRecipients = false, bool createBackup = false)
     {
         // Génération d'un package .agn exploitable :
         // project.json + config.json + points.json + data/ + manifest.json + cover.(png|jpg) + audio/mp3/*.mp3.
@@ -35,10 +35,12 @@ public class AgnPackageService
         if (!outputAgnFile.EndsWith(".agn", StringComparison.OrdinalIgnoreCase))
             outputAgnFile += ".agn";
         // The existing file is removed so FileMode.CreateNew below does not fail.
+        if (createBackup && File.Exists(outputAgnFile))
+            File.Copy(outputAgnFile, AgnProjectFileService.BuildArchivePath(context.Project), true);
         if (File.Exists(outputAgnFile))
             File.Delete(outputAgnFile);
 
-        await using var output = new FileStream(outputAgnFile, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
+        using var output = new FileStream(outputAgnFile, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
         // leaveOpen plus declaration order matter here: the archive is disposed first and writes
         // its central directory, and only then is the FileStream closed. Reordering these usings
         // would leave a truncated archive.
@@ -155,23 +157,23 @@ public class AgnPackageService
     public async Task<ManifestModel?> ReadManifestAsync(string agnFilePath)
     {
         ValidateAgnFileExists(agnFilePath);
-        await using var stream = new FileStream(agnFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        using var stream = new FileStream(agnFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         using var archive = new ZipArchive(stream, ZipArchiveMode.Read);
         var entry = archive.GetEntry("manifest.json");
         if (entry is null) return null;
-        await using var entryStream = entry.Open();
+        using var entryStream = entry.Open();
         return await System.Text.Json.JsonSerializer.DeserializeAsync<ManifestModel>(entryStream, JsonOptions.Pretty).ConfigureAwait(false);
     }
 
     public async Task<Image?> ReadCoverImageAsync(string agnFilePath)
     {
         ValidateAgnFileExists(agnFilePath);
-        await using var stream = new FileStream(agnFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        using var stream = new FileStream(agnFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         using var archive = new ZipArchive(stream, ZipArchiveMode.Read);
         // Lookup order is png, jpg, then jpeg. Export itself only writes cover.png or cover.jpg.
         var entry = archive.GetEntry("cover.png") ?? archive.GetEntry("cover.jpg") ?? archive.GetEntry("cover.jpeg");
         if (entry is null) return null;
-        await using var entryStream = entry.Open();
+        using var entryStream = entry.Open();
         using var memory = new MemoryStream();
         await entryStream.CopyToAsync(memory).ConfigureAwait(false);
         memory.Position = 0;
@@ -305,7 +307,7 @@ public class AgnPackageService
     /// reminderMode is always written as "segment". Recipients go through IsValidRecipient before
     /// projection.
     /// </summary>
-    private static object BuildPrivateZoneSecurity(ProjectModel project)
+    internal static object BuildPrivateZoneSecurity(ProjectModel project)
     {
         ZoneSecurityNormalizer.NormalizeBeforeExport(project);
         var zoneSecurity = project.ZoneSecurity ?? new ZoneSecurityConfig();
@@ -336,7 +338,7 @@ public class AgnPackageService
     /// A disabled end route is reduced to { enabled = false }, dropping its coordinates and
     /// recipients. The phone filter runs after projection, so it tests the resolved phone.
     /// </summary>
-    private static object BuildPrivateSafeEndRoute(ProjectModel project)
+    internal static object BuildPrivateSafeEndRoute(ProjectModel project)
     {
         var endRoute = project.EndRouteNotification ?? new EndRouteNotificationModel();
         if (!endRoute.Enabled)
@@ -380,7 +382,7 @@ public class AgnPackageService
         }
 
         // A cover is generated only when no image file was found.
-        await using var entry = archive.CreateEntry("cover.png", CompressionLevel.Optimal).Open();
+        using var entry = archive.CreateEntry("cover.png", CompressionLevel.Optimal).Open();
         using var bitmap = CreateDefaultCover(context.Project);
         bitmap.Save(entry, System.Drawing.Imaging.ImageFormat.Png);
     }
@@ -570,21 +572,21 @@ public class AgnPackageService
     }
 
     /// <summary>
-    /// In ZipArchiveMode.Create only one entry stream may be open at a time. The await using closes
+    /// In ZipArchiveMode.Create only one entry stream may be open at a time. The using closes
     /// this entry before the caller creates the next one.
     /// </summary>
     private static async Task WriteJsonEntryAsync<T>(ZipArchive archive, string entryName, T payload)
     {
         var entry = archive.CreateEntry(entryName, CompressionLevel.Optimal);
-        await using var stream = entry.Open();
+        using var stream = entry.Open();
         await System.Text.Json.JsonSerializer.SerializeAsync(stream, payload, JsonOptions.Pretty).ConfigureAwait(false);
     }
 
     private static async Task CopyFileEntryAsync(ZipArchive archive, string sourceFile, string entryName)
     {
         var entry = archive.CreateEntry(entryName, CompressionLevel.Optimal);
-        await using var archiveStream = entry.Open();
-        await using var fileStream = new FileStream(sourceFile, FileMode.Open, FileAccess.Read, FileShare.Read);
+        using var archiveStream = entry.Open();
+        using var fileStream = new FileStream(sourceFile, FileMode.Open, FileAccess.Read, FileShare.Read);
         await fileStream.CopyToAsync(archiveStream).ConfigureAwait(false);
     }
 
@@ -967,7 +969,7 @@ public class AgnPackageService
     /// Lookup order is the project code, then the zone security code, then "DEFAULT". Both codes
     /// are trimmed.
     /// </summary>
-    private static string ResolveAlertProfileCode(ProjectModel project)
+    internal static string ResolveAlertProfileCode(ProjectModel project)
     {
         if (!string.IsNullOrWhiteSpace(project.AlertProfileCode))
             return project.AlertProfileCode.Trim();

@@ -730,8 +730,8 @@ WHERE Id = @FirmwareVersionId;", cn);
                 details,
                 imei,
                 null,
-                source: "SYSTEM",
-                cancellationToken: cancellationToken);
+                userName: "SYSTEM",
+                ct: cancellationToken);
         }
         catch
         {

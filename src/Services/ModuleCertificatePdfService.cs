@@ -535,10 +535,10 @@ public sealed class ModuleCertificatePdfService
         {
             if (!isBold)
             {
-                return new FontResolverInfo(RegularFace, cmapNotAvailable: false, italic: isItalic);
+                return new FontResolverInfo(RegularFace, mustSimulateBold: false, mustSimulateItalic: isItalic);
             }
 
-            return new FontResolverInfo(BoldFace, cmapNotAvailable: false, italic: isItalic);
+            return new FontResolverInfo(BoldFace, mustSimulateBold: false, mustSimulateItalic: isItalic);
         }
 
         public byte[] GetFont(string faceName)

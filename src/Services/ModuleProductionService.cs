@@ -110,10 +110,10 @@ namespace KayakAudioguide.Services
                     imei: task.Module.Imei,
                     projectId: project.ProjectId,
                     projectName: project.ProjectName,
-                    firmware: task.Module.Firmware,
+                    firmwareVersion: task.Module.Firmware,
                     portName: task.PortName,
-                    action: "OK",
-                    message: null,
+                    resultat: "OK",
+                    detailErreur: null,
                     cancellationToken: cancellationToken);
                 log?.Invoke($"IMEI={task.Module.Imei} → SQL historique upload OK");
                 await _repository.SetModuleProductionReadyAsync(
@@ -155,10 +155,10 @@ namespace KayakAudioguide.Services
                             imei: task.Module.Imei,
                             projectId: string.Empty,
                             projectName: string.Empty,
-                            firmware: task.Module.Firmware,
+                            firmwareVersion: task.Module.Firmware,
                             portName: task.PortName,
-                            action: "ERREUR",
-                            message: ex.Message,
+                            resultat: "ERREUR",
+                            detailErreur: ex.Message,
                             cancellationToken: cancellationToken);
                     }
                     catch (Exception logEx)
@@ -207,7 +207,7 @@ namespace KayakAudioguide.Services
                 return (string.Empty, NormalizeText(fallbackProjectName));
             }
 
-            await using FileStream stream = File.OpenRead(projectJsonPath);
+            using FileStream stream = File.OpenRead(projectJsonPath);
             using JsonDocument document = await JsonDocument.ParseAsync(stream, cancellationToken: cancellationToken);
 
             JsonElement root = document.RootElement;

@@ -78,7 +78,7 @@ public static class ProjectStore
     /// The file is written before any SQL sync, so local changes are on disk even if a sync fails.
     /// Recipient sync errors propagate to the caller, while runtime config errors are only logged.
     /// </summary>
-    public static void Save(ProjectModel project, bool syncEndRouteSql = true)
+    public static void Save(ProjectModel project, bool syncEndRouteSql = true, bool createBackup = false)
     {
         if (project is null) throw new ArgumentNullException(nameof(project));
         if (string.IsNullOrWhiteSpace(project.ProjectFolder)) throw new InvalidOperationException("ProjectFolder manquant.");
@@ -99,6 +99,8 @@ public static class ProjectStore
 
         var prettyPath = GetProjectJsonPath(project.ProjectFolder);
         var pretty = JsonSerializer.Serialize(project, JsonOptions.Pretty);
+        if (createBackup && File.Exists(prettyPath))
+            File.Copy(prettyPath, prettyPath + ".bak", true);
         File.WriteAllText(prettyPath, pretty);
 
         if (syncEndRouteSql)

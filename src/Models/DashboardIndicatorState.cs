@@ -1,0 +1,8 @@
+namespace KayakAudioguide.Models;
+
+public enum DashboardIndicatorState
+{
+    Enabled,
+    Disabled,
+    Incomplete
+}

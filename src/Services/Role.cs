@@ -1,0 +1,7 @@
+namespace KayakAudioguide.Services;
+
+public enum Role
+{
+    Client,
+    Admin
+}

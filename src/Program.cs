@@ -12,6 +12,7 @@ internal static class Program
         Application.SetCompatibleTextRenderingDefault(false);
         AgnProjectFileService.EnsureUserWorkspace();
         WebView2MapAssetService.LogStartupAssetDiagnostics();
+        FirmwareHttpServerService.Current.Start();
         Application.Run(new MainShellForm());
     }
 }

@@ -89,6 +89,10 @@ internal sealed class OtaFirmwareMonitorForm : Form
         add.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
         add.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 120));
         add.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
+        for (var i = 0; i < 4; i++)
+        {
+            add.RowStyles.Add(new RowStyle(SizeType.Absolute, 32));
+        }
         _cmbVariant.Items.AddRange(new object[] { "NORMAL", "SOS", "FULL" });
         _cmbVariant.SelectedIndex = 0;
         var filePanel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 2, RowCount = 1, Margin = Padding.Empty };
@@ -119,7 +123,7 @@ internal sealed class OtaFirmwareMonitorForm : Form
         actions.Controls.Add(_txtAssignImei);
         AddAction(actions, "Assigner", AssignAsync);
 
-        return BuildPage("Firmwares", group, 150, _versionsGrid, actions);
+        return BuildPage("Firmwares", group, 160, _versionsGrid, actions);
     }
 
     private TabPage BuildDeploymentsTab()

@@ -67,15 +67,12 @@ public sealed class SqlParameter(string name, SqlDbType? type, int size = 0)
         var p = new NpgsqlParameter { Value = v };
         NpgsqlDbType? t = Type switch
         {
-            SqlDbType.NVarChar or SqlDbType.VarChar or SqlDbType.NChar or SqlDbType.Char or SqlDbType.NText or SqlDbType.Text => NpgsqlDbType.Text,
+            SqlDbType.NVarChar => NpgsqlDbType.Text,
             SqlDbType.Int => NpgsqlDbType.Integer,
             SqlDbType.BigInt => NpgsqlDbType.Bigint,
-            SqlDbType.SmallInt or SqlDbType.TinyInt => NpgsqlDbType.Smallint,
             SqlDbType.Bit => NpgsqlDbType.Boolean,
-            SqlDbType.DateTime2 or SqlDbType.DateTime or SqlDbType.SmallDateTime or SqlDbType.Date => NpgsqlDbType.Timestamp,
+            SqlDbType.DateTime2 => NpgsqlDbType.Timestamp,
             SqlDbType.Float => NpgsqlDbType.Double,
-            SqlDbType.Real => NpgsqlDbType.Real,
-            SqlDbType.Decimal or SqlDbType.Money => NpgsqlDbType.Numeric,
             _ => v is DateTime ? NpgsqlDbType.Timestamp : v is DBNull ? NpgsqlDbType.Text : null // SqlParameter's default type is NVarChar
         };
         if (t != null) p.NpgsqlDbType = t.Value;

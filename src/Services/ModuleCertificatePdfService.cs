@@ -219,7 +219,9 @@ public sealed class ModuleCertificatePdfService
             "Batterie",
             "USB",
         });
-        y += 126;
+        // Twelve items in two columns take six 24 pt rows (144 pt); the title below starts right
+        // after them.
+        y += 144;
 
         DrawSectionTitle(gfx, "RESULTATS", 42, y, width - 84, muted, accent, fonts);
         y += 34;
@@ -235,7 +237,8 @@ public sealed class ModuleCertificatePdfService
         DrawSectionTitle(gfx, "COMMENTAIRES", 42, y, width - 84, muted, accent, fonts);
         y += 34;
         DrawCommentLines(gfx, 42, y, width - 84, lines: 4, border);
-        y += 118;
+        // The last line sits at y + 84, plus a 16 pt gap, so the validation block keeps its place.
+        y += 100;
 
         DrawSectionTitle(gfx, "VALIDATION", 42, y, width - 84, muted, accent, fonts);
         y += 34;

@@ -160,7 +160,7 @@ DELETE FROM dbo.Modules WHERE IMEI = @Imei;", cn);
         var local = await Assert.ThrowsAsync<InvalidOperationException>(() =>
             _firmware.AddFirmwareVersionAsync(Code, "1.0", "fw.bin", "NORMAL", "http://192.168.1.20:8085/fw.bin", false, null));
         Assert.Contains("locale", local.Message);
-        // App.config leaves OtaPublicBaseUrl empty: a bare file cannot be published.
+        // No OtaPublicBaseUrl here, as in the program's App.config: a bare file cannot be published.
         var noPublicUrl = await Assert.ThrowsAsync<InvalidOperationException>(() =>
             _firmware.AddFirmwareVersionAsync(Code, "1.0", "fw.bin", "NORMAL", "", false, null));
         Assert.Contains("Aucune URL publique", noPublicUrl.Message);

@@ -539,7 +539,7 @@ public sealed class AudioguideUploader : IDisposable
     /// <summary>
     /// Upload order is the three data JSON files first, all required, so one missing file throws
     /// before anything is sent. Next come MP3s from mp3/, audio/, audio/mp3/ and points.json
-    /// references, then everything under system/.
+    /// references, then everything under audio/system/.
     /// </summary>
     private List<UploadItem> BuildList(string projectFolder)
     {
@@ -553,7 +553,7 @@ public sealed class AudioguideUploader : IDisposable
         string mp3FolderLegacy = System.IO.Path.Combine(projectFolder, "mp3");
         string audioFolder = System.IO.Path.Combine(projectFolder, "audio");
         string mp3Folder = System.IO.Path.Combine(projectFolder, "audio", "mp3");
-        string systemFolder = System.IO.Path.Combine(projectFolder, "system");
+        string systemFolder = System.IO.Path.Combine(projectFolder, "audio", "system");
 
         string config = System.IO.Path.Combine(dataFolder, "config.json");
         string points = System.IO.Path.Combine(dataFolder, "points.json");
@@ -639,7 +639,7 @@ public sealed class AudioguideUploader : IDisposable
 
         if (System.IO.Directory.Exists(systemFolder))
         {
-            // The search is recursive and keeps subfolders. For example, system/fr/x.mp3 goes to
+            // The search is recursive and keeps subfolders. For example, audio/system/fr/x.mp3 goes to
             // /audioguide/system/fr/x.mp3.
             foreach (var local in System.IO.Directory.GetFiles(systemFolder, "*.mp3", System.IO.SearchOption.AllDirectories)
                          .OrderBy(f => f, StringComparer.OrdinalIgnoreCase))

@@ -46,6 +46,7 @@ public sealed class ModuleProductionForm : Form
         _grid.Rows.Clear();
         try
         {
+            AgnProjectFileService.BuildProjectDataFiles(project);
             var service = new ModuleProductionService(new ModuleSerialDetector(), new ModuleProductionRepository(ProductionSqlConnectionString));
             var tasks = await service.RunProductionAsync(project.ProjectFolder, project.Name,
                 task => BeginInvoke(new Action(() => ShowTask(task))),

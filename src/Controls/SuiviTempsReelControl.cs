@@ -471,7 +471,7 @@ namespace KayakAudioguide.Controls
             _ => "Hors ligne"
         };
 
-        // Same rule as the repository's SOS query, except for the operator acknowledgement itself.
+        // Same rule as the repository's SOS query.
         private static bool IsSos(DeviceEventModel e) =>
             !string.Equals(e.EventCode, "SOS_ACK_OPERATOR", StringComparison.OrdinalIgnoreCase) &&
             (string.Equals(e.EventCode, "SOS", StringComparison.OrdinalIgnoreCase) ||

@@ -26,10 +26,10 @@ namespace KayakAudioguide.Services
             await connection.OpenAsync();
 
             // The query starts from Modules, so a device known only to DeviceLastStatus never
-            // appears. An event counts as an SOS if its code is SOS, its label contains SOS, or
-            // its severity is SOS or CRITICAL. The checks ignore case and treat NULL as empty
-            // text. The acknowledgement time is the newest SOS_ACK_OPERATOR event, which
-            // InsertSosAckOperatorEventAsync writes. A null project returns every module. A module
+            // appears. An event other than SOS_ACK_OPERATOR counts as an SOS if its code is SOS,
+            // its label contains SOS, or its severity is SOS or CRITICAL. The checks ignore case
+            // and treat NULL as empty text. The acknowledgement time is the newest
+            // SOS_ACK_OPERATOR event, which InsertSosAckOperatorEventAsync writes. A null project returns every module. A module
             // matches a project through either its own ProjectId or the one in its last status.
             const string sql = @"SELECT
     COALESCE(m.Imei, dls.DeviceId) AS DeviceId,
@@ -58,6 +58,7 @@ OUTER APPLY
     SELECT MAX(de.DateReceptionUtc) AS LastSosUtc
     FROM dbo.DeviceEvents de
     WHERE de.DeviceId = COALESCE(m.Imei, dls.DeviceId)
+      AND UPPER(COALESCE(de.EventCode, '')) <> 'SOS_ACK_OPERATOR'
       AND (
           UPPER(COALESCE(de.EventCode, '')) = 'SOS'
           OR UPPER(COALESCE(de.EventLabel, '')) LIKE '%SOS%'

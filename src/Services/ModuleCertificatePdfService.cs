@@ -362,7 +362,7 @@ public sealed class ModuleCertificatePdfService
     /// the catch. This must run before any XFont is built, which is why CertificateFonts is created
     /// only after this call.
     /// </summary>
-    private static void EnsurePdfFonts()
+    internal static void EnsurePdfFonts()
     {
         try
         {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using KayakAudioguide.Models;
 using MiniExcelLibs;
 using PdfSharp.Drawing;
@@ -233,16 +232,14 @@ public sealed class RecetteV1ExportService
     }
 
     /// <summary>
-    /// Reuses ModuleCertificatePdfService's font setup (its private EnsurePdfFonts installs the
+    /// Reuses ModuleCertificatePdfService's font setup (its EnsurePdfFonts installs the
     /// Segoe UI / Arial resolver once per process), so both PDFs share one resolver. Both faces are
     /// then loaded once: PDFsharp reports a missing font file only as a NullReferenceException,
     /// while the resolver's own FileNotFoundException names the problem.
     /// </summary>
     private static void EnsurePdfFonts()
     {
-        var method = typeof(ModuleCertificatePdfService).GetMethod("EnsurePdfFonts", BindingFlags.NonPublic | BindingFlags.Static)
-            ?? throw new InvalidOperationException("Configuration des polices PDF introuvable.");
-        method.Invoke(null, null);
+        ModuleCertificatePdfService.EnsurePdfFonts();
 
         var resolver = GlobalFontSettings.FontResolver;
         foreach (bool bold in new[] { false, true })

@@ -29,8 +29,9 @@ namespace KayakAudioguide.Services
             // appears. An event other than SOS_ACK_OPERATOR counts as an SOS if its code is SOS,
             // its label contains SOS, or its severity is SOS or CRITICAL. The checks ignore case
             // and treat NULL as empty text. The acknowledgement time is the newest
-            // SOS_ACK_OPERATOR event, which InsertSosAckOperatorEventAsync writes. A null project returns every module. A module
-            // matches a project through either its own ProjectId or the one in its last status.
+            // SOS_ACK_OPERATOR event, which InsertSosAckOperatorEventAsync writes. A null project
+            // returns every module. A module matches a project through either its own ProjectId or
+            // the one in its last status.
             const string sql = @"SELECT
     COALESCE(m.Imei, dls.DeviceId) AS DeviceId,
     m.Imei,

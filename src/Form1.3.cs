@@ -633,7 +633,7 @@ namespace KayakAudioguide
             if (!file.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase))
             { MessageBox.Show("Sélection invalide."); return; }
 
-            string full = Path.Combine(_project.ProjectFolder, "mp3", file);
+            string full = Path.Combine(_project.ProjectFolder, "audio", "mp3", file);
             if (!File.Exists(full)) { MessageBox.Show("Fichier introuvable:\r\n" + full); return; }
 
             PlayMp3(full);
@@ -661,7 +661,7 @@ namespace KayakAudioguide
                 return;
             }
 
-            string full = Path.Combine(_project.ProjectFolder, "mp3", file);
+            string full = Path.Combine(_project.ProjectFolder, "audio", "mp3", file);
             if (!File.Exists(full))
             {
                 MessageBox.Show("Fichier introuvable :\r\n" + full);

@@ -479,6 +479,7 @@ namespace KayakAudioguide
             btnImportSystemMp3.TabIndex = 3;
             btnImportSystemMp3.Text = "Importer MP3 System...";
             btnImportSystemMp3.UseVisualStyleBackColor = true;
+            btnImportSystemMp3.Click += btnImportSystemMp3_Click;
             // 
             // grpSd
             // 

@@ -723,7 +723,7 @@ public partial class Form1 : Form
 
         // The file on disk is deleted last, after the model is updated. The project is not saved
         // here.
-        var path = Path.Combine(_project.ProjectFolder, "mp3", file);
+        var path = Path.Combine(_project.ProjectFolder, "audio", "mp3", file);
         if (File.Exists(path))
             File.Delete(path);
     }

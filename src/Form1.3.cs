@@ -741,7 +741,7 @@ namespace KayakAudioguide
             var file = lstMp3System.SelectedItem.ToString() ?? "";
             if (string.IsNullOrWhiteSpace(file)) return;
 
-            var full = Path.Combine(_project.ProjectFolder, "system", file);
+            var full = Path.Combine(Mp3Manager.GetSystemMp3Folder(_project), file);
             if (!File.Exists(full))
             {
                 MessageBox.Show("Fichier introuvable :\r\n" + full);
@@ -767,7 +767,7 @@ namespace KayakAudioguide
             if (!file.EndsWith(".mp3", StringComparison.OrdinalIgnoreCase))
             { MessageBox.Show("Sélection invalide."); return; }
 
-            var full = Path.Combine(_project.ProjectFolder, "system", file);
+            var full = Path.Combine(Mp3Manager.GetSystemMp3Folder(_project), file);
             if (!File.Exists(full))
             {
                 MessageBox.Show("Fichier introuvable :\r\n" + full);
@@ -802,7 +802,7 @@ namespace KayakAudioguide
                 return;
             }
 
-            var full = Path.Combine(_project.ProjectFolder, "system", file);
+            var full = Path.Combine(Mp3Manager.GetSystemMp3Folder(_project), file);
             if (!File.Exists(full))
             {
                 MessageBox.Show("Fichier introuvable :\r\n" + full);
@@ -870,7 +870,7 @@ namespace KayakAudioguide
 
             try
             {
-                var systemFolder = Path.Combine(_project.ProjectFolder, "system");
+                var systemFolder = Mp3Manager.GetSystemMp3Folder(_project);
                 Directory.CreateDirectory(systemFolder);
 
                 var dest = Path.Combine(systemFolder, selectedName);
@@ -911,7 +911,7 @@ namespace KayakAudioguide
 
             if (dlg.ShowDialog() != DialogResult.OK) return;
 
-            var systemFolder = Path.Combine(_project.ProjectFolder, "system");
+            var systemFolder = Mp3Manager.GetSystemMp3Folder(_project);
             Directory.CreateDirectory(systemFolder);
 
             var src = dlg.FileName;

@@ -437,15 +437,15 @@ namespace KayakAudioguide
                 if (winner.Mp3 != null && winner.Mp3.Count > 0)
                 {
                     // Only the first entry of the rule's Mp3 list is used, and it is read from the
-                    // "mp3" subfolder of the project. If that file is absent, the chime alone
+                    // project's MP3 folder (audio/mp3). If that file is absent, the chime alone
                     // plays.
-                    var primaryMp3 = Path.Combine(_project.ProjectFolder, "mp3", winner.Mp3[0]);
+                    var primaryMp3 = Mp3Manager.ResolveProjectMp3Path(_project, winner.Mp3[0]);
                     if (File.Exists(primaryMp3))
                         selectedMp3Path = primaryMp3;
                 }
 
                 // bip global
-                var chimePath = Path.Combine(_project.ProjectFolder, "system", "announcement_chime.mp3");
+                var chimePath = Path.Combine(Mp3Manager.GetSystemMp3Folder(_project), "announcement_chime.mp3");
                 bool hasChime = File.Exists(chimePath);
 
                 try

@@ -515,7 +515,7 @@ public partial class Form1 : Form
         if (!Directory.Exists(srcFolder))
             throw new DirectoryNotFoundException("Dossier system_mp3 introuvable: " + srcFolder);
 
-        var dstFolder = Path.Combine(_project.ProjectFolder, "system");
+        var dstFolder = Mp3Manager.GetSystemMp3Folder(_project);
         Directory.CreateDirectory(dstFolder);
 
         foreach (var (file, _) in KayakAudioguide.Helpers.SystemSounds.All)
@@ -659,7 +659,7 @@ public partial class Form1 : Form
         lstMp3System.Items.Clear();
         if (_project == null) return;
 
-        var dir = Path.Combine(_project.ProjectFolder, "system");
+        var dir = Mp3Manager.GetSystemMp3Folder(_project);
         // Creating the folder first keeps GetFiles from throwing when the system folder is
         // missing.
         Directory.CreateDirectory(dir); // au cas où

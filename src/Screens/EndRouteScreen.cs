@@ -819,6 +819,10 @@ public sealed partial class EndRouteScreen : UserControl, IWizardScreen, IProjec
         });
 
         webViewMap.Parent.Controls.Add(overlay);
+        // In the table the overlay takes the web view's cell; added without one it would open a
+        // new row over the settings column.
+        if (webViewMap.Parent is TableLayoutPanel table)
+            table.SetCellPosition(overlay, table.GetCellPosition(webViewMap));
         // The overlay takes the web view's child index so it sits at the same z-order position.
         webViewMap.Parent.Controls.SetChildIndex(overlay, webViewMap.Parent.Controls.GetChildIndex(webViewMap));
         webViewMap.Visible = false;
@@ -1238,6 +1242,8 @@ public sealed partial class EndRouteScreen : UserControl, IWizardScreen, IProjec
         endRoute.RadiusMeters = (int)nudRadiusMeters.Value;
         endRoute.TriggerOnce = chkTriggerOnce.Checked;
         endRoute.Recipients = BuildRecipientsFromGrid();
+        // Bound again so the rows point at the rebuilt recipients that edit and delete act on.
+        dgvRecipients.DataSource = endRoute.Recipients.ToList();
         LogRecipientsForSave(project);
     }
 

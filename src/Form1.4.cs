@@ -437,9 +437,9 @@ namespace KayakAudioguide
                 if (winner.Mp3 != null && winner.Mp3.Count > 0)
                 {
                     // Only the first entry of the rule's Mp3 list is used, and it is read from the
-                    // "mp3" subfolder of the project. If that file is absent, the chime alone
+                    // "audio/mp3" subfolder of the project. If that file is absent, the chime alone
                     // plays.
-                    var primaryMp3 = Path.Combine(_project.ProjectFolder, "mp3", winner.Mp3[0]);
+                    var primaryMp3 = Path.Combine(_project.ProjectFolder, "audio", "mp3", winner.Mp3[0]);
                     if (File.Exists(primaryMp3))
                         selectedMp3Path = primaryMp3;
                 }

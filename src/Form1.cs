@@ -166,6 +166,8 @@ public partial class Form1 : Form
             btnApplyEdit.Enabled = false;
             PushProjectToMap();
             PushRouteToMap(fitToBounds: true);
+            UpdateRouteLength();
+            UpdateRouteEta();
             UpdateUiState();
 
             EndAgnOperation("Import AGN terminé ✅");
@@ -626,6 +628,8 @@ public partial class Form1 : Form
         btnApplyEdit.Enabled = false;
         PushProjectToMap();
         PushRouteToMap(fitToBounds: true);
+        UpdateRouteLength();
+        UpdateRouteEta();
         UpdateUiState();
         ProjectStore.Save(_project, createBackup: true);
     }

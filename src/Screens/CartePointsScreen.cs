@@ -72,6 +72,8 @@ namespace KayakAudioguide.Screens
             // InitWebMap is not awaited. RefreshAll fills the panel while the map loads, and the
             // map is drawn once map_ready arrives.
             InitWebMap();
+            LoadRouteFromCurrentProject();
+            LoadAudioPointsFromCurrentProject();
             RefreshAll();
 
             // Unsubscribing from the session on dispose stops its events from reaching a disposed

@@ -185,14 +185,16 @@ public class AgnPackageService
     }
 
     /// <summary>
-    /// Required files throw FileNotFoundException. The root name is preferred over data/, and
-    /// audio/mp3 over mp3.
+    /// Required files throw FileNotFoundException. project.json is preferred at the root (the saved
+    /// project) over data/; config.json and points.json are preferred in data/, where they are
+    /// rebuilt before each export, over the root copies an extracted .agn keeps. audio/mp3 is
+    /// preferred over mp3.
     /// </summary>
     private static async Task<ExportContext> BuildExportContextAsync(string sourceProjectFolder)
     {
         var sourceProjectJson = ResolveRequiredFile(sourceProjectFolder, "project.json", Path.Combine("data", "project.json"));
-        var sourceConfigJson = ResolveRequiredFile(sourceProjectFolder, "config.json", Path.Combine("data", "config.json"));
-        var sourcePointsJson = ResolveRequiredFile(sourceProjectFolder, "points.json", Path.Combine("data", "points.json"));
+        var sourceConfigJson = ResolveRequiredFile(sourceProjectFolder, Path.Combine("data", "config.json"), "config.json");
+        var sourcePointsJson = ResolveRequiredFile(sourceProjectFolder, Path.Combine("data", "points.json"), "points.json");
         var sourceMp3Folder = ResolveOptionalDirectory(sourceProjectFolder, Path.Combine("audio", "mp3"), "mp3");
         var sourceSystemFolder = ResolveOptionalDirectory(sourceProjectFolder, Path.Combine("audio", "system"), "system");
 

@@ -148,6 +148,31 @@ public class ProjectEditingTests : TestFolder
     }
 
     [Fact]
+    public async Task Points_added_to_a_project_opened_from_an_agn_go_into_the_agn_the_shell_saves()
+    {
+        var project = CreateProjectWithRoute("Reouvert");
+        AgnProjectFileService.BuildProjectDataFiles(project);
+        var agn = Path.Combine(Root, "reouvert.agn");
+        var service = new AgnPackageService();
+        await service.CreateAgnAsync(project.ProjectFolder, agn);
+
+        OnUiThread(() => new MainShellForm(), shell =>
+        {
+            var open = shell.OpenAgnAsync(agn);
+            WaitFor(() => open.IsCompleted);
+            open.GetAwaiter().GetResult();
+            shell.Session.CurrentProject.Rules.Add(new RuleModel { Id = "R002", Name = "Moulin", Lat = 45.004, Lon = 5.0, RadiusM = 40, Mp3 = ["0001.mp3"] });
+            var save = shell.SaveProjectAsync();
+            WaitFor(() => save.IsCompleted);
+            save.GetAwaiter().GetResult();
+        });
+
+        var reopened = await service.LoadProjectFromAgnAsync(agn);
+        Assert.Equal(["R001", "R002"], reopened.Rules.Select(r => r.Id));
+        Assert.Equal(2, reopened.RoutePoints.Count);
+    }
+
+    [Fact]
     public async Task Agn_package_carries_the_chosen_cover_and_a_manifest_that_reads_back()
     {
         var project = CreateProjectWithRoute("Couverture");

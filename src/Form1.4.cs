@@ -57,6 +57,8 @@ namespace KayakAudioguide
         private void lstRules_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (_project == null) return;
+            // Same rule as UpdateUiState: deleting needs a selected point.
+            btnDeletePoint.Enabled = lstRules.SelectedIndex >= 0;
             // Assumes the list rows are in the same order as _project.Rules.
             if (lstRules.SelectedIndex < 0 || lstRules.SelectedIndex >= _project.Rules.Count) return;
 

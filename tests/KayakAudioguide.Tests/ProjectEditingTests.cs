@@ -24,11 +24,11 @@ public class ProjectEditingTests : TestFolder
             form.Shown += (_, _) =>
             {
                 var answers = new System.Windows.Forms.Timer { Interval = 100 };
-                // Every message box the screens show ("Projet chargé", "Point ajouté"...) is answered OK.
+                // Every message box the screens show ("Projet chargé", "Supprimer ... ?"...) is answered Yes.
                 answers.Tick += (_, _) =>
                 {
                     foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
-                        box.DialogResult = DialogResult.OK;
+                        box.DialogResult = DialogResult.Yes;
                 };
                 answers.Start();
                 try { test(form); }
@@ -88,6 +88,34 @@ public class ProjectEditingTests : TestFolder
             // 556 m at the default 1.4 m/s.
             Assert.Equal("Temps estimé : 6 min 37 s", Find<Label>(form, "lblRouteEta").Text);
         });
+    }
+
+    [Fact]
+    public void Legacy_form_adds_edits_and_deletes_audio_points()
+    {
+        var project = CreateProjectWithRoute("Points");
+        OnUiThread(() => new LegacyMainForm(), form =>
+        {
+            OpenInLegacyForm(form, project);
+            Find<TextBox>(form, "txtPointName").Text = "Moulin";
+            Find<NumericUpDown>(form, "nudLat").Value = 45.004m;
+            Find<NumericUpDown>(form, "nudLon").Value = 5.001m;
+            Find<CheckedListBox>(form, "clbMp3").SetItemChecked(0, true);
+            Find<Button>(form, "btnAddPoint").PerformClick();
+            // The new point is now the one being edited.
+            Find<NumericUpDown>(form, "nudRadius").Value = 40;
+            Find<Button>(form, "btnApplyEdit").PerformClick();
+
+            var rules = Find<ListBox>(form, "lstRules");
+            rules.SelectedIndex = 0;
+            Find<Button>(form, "btnDeletePoint").PerformClick();
+
+            Assert.Single(rules.Items.Cast<object>());
+        });
+
+        var saved = Assert.Single(ProjectStore.Load(project.ProjectFolder).Rules);
+        Assert.Equal(("R002", "Moulin", 45.004, 40.0), (saved.Id, saved.Name, saved.Lat, saved.RadiusM));
+        Assert.Equal(["0001.mp3"], saved.Mp3);
     }
 
     [Fact]

@@ -57,6 +57,8 @@ namespace KayakAudioguide
         private void lstRules_SelectedIndexChanged(object sender, EventArgs e)
         {
             if (_project == null) return;
+            // Same rule as UpdateUiState: deleting needs a selected point.
+            btnDeletePoint.Enabled = lstRules.SelectedIndex >= 0;
             // Assumes the list rows are in the same order as _project.Rules.
             if (lstRules.SelectedIndex < 0 || lstRules.SelectedIndex >= _project.Rules.Count) return;
 
@@ -437,9 +439,9 @@ namespace KayakAudioguide
                 if (winner.Mp3 != null && winner.Mp3.Count > 0)
                 {
                     // Only the first entry of the rule's Mp3 list is used, and it is read from the
-                    // project's MP3 folder (audio/mp3). If that file is absent, the chime alone
+                    // "audio/mp3" subfolder of the project. If that file is absent, the chime alone
                     // plays.
-                    var primaryMp3 = Mp3Manager.ResolveProjectMp3Path(_project, winner.Mp3[0]);
+                    var primaryMp3 = Path.Combine(_project.ProjectFolder, "audio", "mp3", winner.Mp3[0]);
                     if (File.Exists(primaryMp3))
                         selectedMp3Path = primaryMp3;
                 }

@@ -48,28 +48,6 @@ public class AlertsTests : TestFolder
 
     private static void Click(Control root, string buttonText) => All(root).OfType<Button>().First(b => b.Text == buttonText).PerformClick();
 
-    /// <summary>Runs the test once the form is shown, on an STA thread with a message loop.</summary>
-    private static void OnUiThread<TForm>(Func<TForm> create, Action<TForm> test) where TForm : Form
-    {
-        Exception? failure = null;
-        var thread = new Thread(() =>
-        {
-            using var form = create();
-            form.Shown += (_, _) =>
-            {
-                try { test(form); }
-                catch (Exception ex) { failure = ex; }
-                finally { if (!form.IsDisposed) form.Close(); }
-            };
-            Application.Run(form);
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null)
-            throw new Exception(failure.Message, failure);
-    }
-
     /// <summary>Fills the text boxes of the next modal form with this title in order, then lets it answer.</summary>
     private static void FillNextForm(string title, string[] texts, Action<Form> answer)
     {
@@ -92,7 +70,7 @@ public class AlertsTests : TestFolder
         var project = NewProject("DLG");
         var tenant = Alerts.GetTenantByCode("DEFAULT")!;
 
-        OnUiThread(() => new GestionSecoursAlertesDialog(project, Alerts), dialog =>
+        Ui.Run(() => new GestionSecoursAlertesDialog(project, Alerts), dialog =>
         {
             Click(dialog, "Créer le profil du projet");
             FillNextForm("Destinataire secours", ["Gendarmerie", "04 50 11 22 33"], editor => Click(editor, "OK"));
@@ -115,7 +93,7 @@ public class AlertsTests : TestFolder
     {
         var project = NewProject("FIN", routePoints: 3);
 
-        OnUiThread(() => new MainShellForm(), shell =>
+        Ui.Run(() => new MainShellForm(), shell =>
         {
             shell.Session.SetCurrentProject(project);
             Assert.True(shell.ShowStep(shell.Steps.Single(s => s.Title == "Fin de parcours")));

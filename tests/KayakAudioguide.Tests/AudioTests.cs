@@ -132,23 +132,10 @@ public class AudioTests : TestFolder
     /// delete dialog with the button whose text starts with deleteChoice.
     /// </summary>
     private static void OnUiThread<TForm>(Func<TForm> create, Action<TForm, Func<string, Control>, Action<string>> test) where TForm : Form
-    {
-        Exception? failure = null;
-        var thread = new Thread(() =>
-        {
-            try { RunForm(create()); }
-            catch (Exception ex) { failure = ex; }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null)
-            throw new Exception(failure.Message, failure);
-
-        void RunForm(TForm form)
+        => Ui.Run(create, form =>
         {
             var deleteChoice = "";
-            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            using var timer = new System.Windows.Forms.Timer { Interval = 100 };
             timer.Tick += (_, _) =>
             {
                 foreach (Form open in Application.OpenForms.Cast<Form>().ToList())
@@ -159,17 +146,9 @@ public class AudioTests : TestFolder
                         open.DialogResult = DialogResult.OK;
                 }
             };
-            form.Shown += (_, _) =>
-            {
-                try { test(form, name => form.Controls.Find(name, true).Single(), choice => deleteChoice = choice); }
-                catch (Exception ex) { failure = ex; }
-                finally { timer.Dispose(); form.Close(); }
-            };
             timer.Start();
-            Application.Run(form);
-            form.Dispose();
-        }
-    }
+            test(form, name => form.Controls.Find(name, true).Single(), choice => deleteChoice = choice);
+        });
 
     private ProjectModel ProjectWithTwoMp3AndAPoint(string name)
     {

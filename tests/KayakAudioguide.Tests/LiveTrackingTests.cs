@@ -58,50 +58,40 @@ VALUES (@p0, @p1, 'Lac', 45.76, 4.83, 21, @p2, @p3);", _imei + suffix, projectId
     [Fact]
     public void Live_step_is_disabled_without_a_project_and_lists_the_project_modules_with_their_track_and_events()
     {
-        Exception? failure = null;
-        var thread = new Thread(() =>
+        Ui.Sta(() =>
         {
-            try
-            {
-                var project = AgnProjectFileService.CreateSkeleton(Path.Combine(Root, "Live"), "Live " + _imei);
-                Module("A", project.ProjectId);
-                Status("A", project.ProjectId, 87);
-                Module("B", "AUTRE-" + _imei);
-                Status("B", "AUTRE-" + _imei, 50);
-                Event("A", "SOS", DateTime.UtcNow.AddMinutes(-5));
-                Sql("INSERT INTO dbo.DeviceStatusHistory (DeviceId, Latitude, Longitude, DateReceptionUtc) VALUES (@p0, 45.7, 4.8, @p1), (@p0, 45.71, 4.81, @p1);",
-                    _imei + "A", DateTime.UtcNow.AddMinutes(-30));
+            var project = AgnProjectFileService.CreateSkeleton(Path.Combine(Root, "Live"), "Live " + _imei);
+            Module("A", project.ProjectId);
+            Status("A", project.ProjectId, 87);
+            Module("B", "AUTRE-" + _imei);
+            Status("B", "AUTRE-" + _imei, 50);
+            Event("A", "SOS", DateTime.UtcNow.AddMinutes(-5));
+            Sql("INSERT INTO dbo.DeviceStatusHistory (DeviceId, Latitude, Longitude, DateReceptionUtc) VALUES (@p0, 45.7, 4.8, @p1), (@p0, 45.71, 4.81, @p1);",
+                _imei + "A", DateTime.UtcNow.AddMinutes(-30));
 
-                var session = new ProjectSession();
-                using var form = new Form { Width = 1200, Height = 800 };
-                form.Controls.Add(new LiveProjetScreen(session) { Dock = DockStyle.Fill });
-                form.Show();
-                var live = All(form).OfType<SuiviTempsReelControl>().Single();
-                var grids = All(live).OfType<DataGridView>().ToList();
-                Assert.False(live.Enabled);
+            var session = new ProjectSession();
+            using var form = new Form { Width = 1200, Height = 800 };
+            form.Controls.Add(new LiveProjetScreen(session) { Dock = DockStyle.Fill });
+            form.Show();
+            var live = All(form).OfType<SuiviTempsReelControl>().Single();
+            var grids = All(live).OfType<DataGridView>().ToList();
+            Assert.False(live.Enabled);
 
-                session.SetCurrentProject(project);
-                Assert.True(live.Enabled);
-                WaitUntil(() => grids[0].Rows.Count > 0);
-                var row = Assert.Single(grids[0].Rows.Cast<DataGridViewRow>());
-                Assert.Equal(new object[] { _imei + "A", "SOS", "87 %" }, new[] { 1, 2, 4 }.Select(i => row.Cells[i].Value));
+            session.SetCurrentProject(project);
+            Assert.True(live.Enabled);
+            WaitUntil(() => grids[0].Rows.Count > 0);
+            var row = Assert.Single(grids[0].Rows.Cast<DataGridViewRow>());
+            Assert.Equal(new object[] { _imei + "A", "SOS", "87 %" }, new[] { 1, 2, 4 }.Select(i => row.Cells[i].Value));
 
-                grids[0].CurrentCell = row.Cells[0];
-                WaitUntil(() => grids[1].Rows.Count > 0);
-                Assert.Equal("SOS", grids[1].Rows[0].Cells[2].Value);
-                Assert.Contains(All(live).OfType<Label>(), l => l.Text == "Trace 24 h : 2 point(s)");
+            grids[0].CurrentCell = row.Cells[0];
+            WaitUntil(() => grids[1].Rows.Count > 0);
+            Assert.Equal("SOS", grids[1].Rows[0].Cells[2].Value);
+            Assert.Contains(All(live).OfType<Label>(), l => l.Text == "Trace 24 h : 2 point(s)");
 
-                session.ClearCurrentProject();
-                Assert.False(live.Enabled);
-                Assert.Equal(0, grids[0].Rows.Count);
-            }
-            catch (Exception ex) { failure = ex; }
+            session.ClearCurrentProject();
+            Assert.False(live.Enabled);
+            Assert.Equal(0, grids[0].Rows.Count);
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null)
-            throw new Exception(failure.Message, failure);
     }
 
     [Fact]

@@ -14,35 +14,13 @@ namespace KayakAudioguide.Tests;
 /// </summary>
 public class ProjectEditingTests : TestFolder
 {
-    /// <summary>Runs on an STA thread with a message loop, as the program's UI thread does.</summary>
+    /// <summary>Runs on the UI thread; every message box the screens show ("Projet chargé", "Supprimer ... ?"...) is answered Yes.</summary>
     private static void OnUiThread<TForm>(Func<TForm> create, Action<TForm> test) where TForm : Form
-    {
-        Exception? failure = null;
-        var thread = new Thread(() =>
+        => Ui.Run(create, form =>
         {
-            using var form = create();
-            form.Shown += (_, _) =>
-            {
-                var answers = new System.Windows.Forms.Timer { Interval = 100 };
-                // Every message box the screens show ("Projet chargé", "Supprimer ... ?"...) is answered Yes.
-                answers.Tick += (_, _) =>
-                {
-                    foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
-                        box.DialogResult = DialogResult.Yes;
-                };
-                answers.Start();
-                try { test(form); }
-                catch (Exception ex) { failure = ex; }
-                finally { answers.Dispose(); form.Close(); }
-            };
-            Application.Run(form);
+            using var answers = Ui.AnswerMessageBoxes(DialogResult.Yes, onlyNext: false);
+            test(form);
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null)
-            throw new Exception(failure.Message, failure);
-    }
 
     private static T Find<T>(Control root, string name) where T : Control
         => (T)root.Controls.Find(name, true).Single();

@@ -14,8 +14,7 @@ public class RecetteTests : TestFolder
     [Fact]
     public void Form_summary_follows_the_results_marked_in_the_grid_and_reset_clears_them()
     {
-        Exception? failure = null;
-        var thread = new Thread(() =>
+        Ui.Sta(() =>
         {
             ApplicationRoleService.SwitchToAdmin();
             try
@@ -30,27 +29,13 @@ public class RecetteTests : TestFolder
                 grid.Rows[1].Cells[2].Value = "FAIL";
                 Assert.Equal(["Tests reussis : 1 / 63", "Taux reussite : 2 %", "Version validee : NON"], labels.Select(l => l.Text));
 
-                var answer = new System.Windows.Forms.Timer { Interval = 100 };
-                answer.Tick += (_, _) =>
-                {
-                    var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name.Contains("MessageBox"));
-                    if (box is null) return;
-                    answer.Dispose();
-                    box.DialogResult = DialogResult.Yes;
-                };
-                answer.Start();
+                Ui.AnswerMessageBoxes(DialogResult.Yes);
                 form.Controls[0].Controls[1].Controls.OfType<Button>().Single(b => b.Text == "Reinitialiser").PerformClick();
                 Assert.All(grid.Rows.Cast<DataGridViewRow>(), r => Assert.Equal("", r.Cells[2].Value));
                 Assert.Equal("Tests reussis : 0 / 63", labels[0].Text);
             }
-            catch (Exception ex) { failure = ex; }
             finally { ApplicationRoleService.SwitchToClient(); }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null)
-            throw new Exception(failure.Message, failure);
     }
 
     [Fact]

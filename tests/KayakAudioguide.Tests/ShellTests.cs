@@ -6,47 +6,11 @@ namespace KayakAudioguide.Tests;
 
 public class ShellTests : TestFolder
 {
-    /// <summary>Runs on an STA thread with a message loop, as the program's UI thread does.</summary>
-    private static void OnUiThread(Action<MainShellForm> test)
-    {
-        Exception? failure = null;
-        var thread = new Thread(() =>
-        {
-            using var shell = new MainShellForm();
-            shell.Shown += (_, _) =>
-            {
-                try { test(shell); }
-                catch (Exception ex) { failure = ex; }
-                finally { shell.Close(); }
-            };
-            Application.Run(shell);
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-        if (failure is not null)
-            throw new Exception(failure.Message, failure);
-    }
-
-    /// <summary>Answers the next message box the screens show.</summary>
-    private static void AnswerNextMessageBox(DialogResult answer)
-    {
-        var timer = new System.Windows.Forms.Timer { Interval = 100 };
-        timer.Tick += (_, _) =>
-        {
-            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name.Contains("MessageBox"));
-            if (box is null) return;
-            timer.Dispose();
-            box.DialogResult = answer;
-        };
-        timer.Start();
-    }
-
     [Fact]
     public void Steps_stay_closed_without_a_project_and_each_one_opens_on_a_project()
     {
         var project = AgnProjectFileService.CreateSkeleton(Path.Combine(Root, "Lac"), "Lac");
-        OnUiThread(shell =>
+        Ui.Run(() => new MainShellForm(), shell =>
         {
             Assert.All(shell.Steps, step => Assert.False(shell.ShowStep(step)));
 
@@ -65,7 +29,7 @@ public class ShellTests : TestFolder
     public void End_route_step_keeps_the_user_while_its_notification_has_no_recipient()
     {
         var project = AgnProjectFileService.CreateSkeleton(Path.Combine(Root, "Fin"), "Fin");
-        OnUiThread(shell =>
+        Ui.Run(() => new MainShellForm(), shell =>
         {
             shell.Session.SetCurrentProject(project);
             var endRoute = shell.Steps.Single(s => s.Title == "Fin de parcours");
@@ -73,10 +37,10 @@ public class ShellTests : TestFolder
             Assert.IsAssignableFrom<IWizardStepGuard>(shell.CurrentScreen);
             project.EndRouteNotification.Enabled = true;
 
-            AnswerNextMessageBox(DialogResult.No);
+            Ui.AnswerMessageBoxes(DialogResult.No);
             Assert.False(shell.ShowStep(shell.Steps[0]));
 
-            AnswerNextMessageBox(DialogResult.Yes);
+            Ui.AnswerMessageBoxes(DialogResult.Yes);
             Assert.True(shell.ShowStep(shell.Steps[0]));
             Assert.False(project.EndRouteNotification.Enabled);
         });

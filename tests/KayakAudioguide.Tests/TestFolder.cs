@@ -17,3 +17,58 @@ public abstract class TestFolder : IDisposable
         try { Directory.Delete(Root, true); } catch (IOException) { }
     }
 }
+
+/// <summary>
+/// The program's UI thread for tests: an STA thread with a message loop.
+/// </summary>
+public static class Ui
+{
+    /// <summary>Runs the body on an STA thread and rethrows what it threw.</summary>
+    public static void Sta(Action body)
+    {
+        Exception? failure = null;
+        var thread = new Thread(() =>
+        {
+            try { body(); }
+            catch (Exception ex) { failure = ex; }
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        thread.Join();
+        if (failure is not null)
+            throw new Exception(failure.Message, failure);
+    }
+
+    /// <summary>Runs the test once the form is shown, then closes the form.</summary>
+    public static void Run<TForm>(Func<TForm> create, Action<TForm> test) where TForm : Form => Sta(() =>
+    {
+        Exception? failure = null;
+        using var form = create();
+        form.Shown += (_, _) =>
+        {
+            try { test(form); }
+            catch (Exception ex) { failure = ex; }
+            finally { if (!form.IsDisposed) form.Close(); }
+        };
+        Application.Run(form);
+        if (failure is not null)
+            throw failure;
+    });
+
+    /// <summary>Answers the message boxes the screens show: the next one only, or every one until disposed.</summary>
+    public static System.Windows.Forms.Timer AnswerMessageBoxes(DialogResult answer, bool onlyNext = true)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (_, _) =>
+        {
+            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
+            {
+                if (onlyNext) timer.Dispose();
+                box.DialogResult = answer;
+                if (onlyNext) return;
+            }
+        };
+        timer.Start();
+        return timer;
+    }
+}

@@ -7,7 +7,7 @@ bash scripts/install.sh
 [ -f "$exe" ] || dotnet build KayakAudioguide.slnx -nologo -v q
 bash stubs/Microsoft.Data.SqlClient/start-postgres.sh
 if [ -z "${DISPLAY:-}" ]; then
-  Xvfb :99 -screen 0 1280x1024x24 >/dev/null 2>&1 &
+  Xvfb :99 -screen 0 1920x1200x24 >/dev/null 2>&1 &
   export DISPLAY=:99
 fi
 export MONO_IOMAP=all

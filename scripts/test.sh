@@ -12,8 +12,9 @@ fi
 export MONO_IOMAP=all
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net4*/ | tail -1)
 result=/tmp/kayak-tests.xml
+rm -f "$result"
 set +e
-stubs/audioguide-module/run-with-shim.sh mono "$runner/xunit.console.exe" \
+timeout 1200 stubs/audioguide-module/run-with-shim.sh mono "$runner/xunit.console.exe" \
   tests/KayakAudioguide.Tests/bin/Debug/net48/KayakAudioguide.Tests.dll -xml "$result" -parallel none
 code=$?
 set -e

@@ -27,12 +27,13 @@ public class ProjectEditingTests : TestFolder
 
     private static void WaitFor(Func<bool> done)
     {
-        var end = DateTime.Now.AddSeconds(15);
+        var end = DateTime.Now.AddSeconds(60);
         while (!done() && DateTime.Now < end)
         {
             Application.DoEvents();
             Thread.Sleep(10);
         }
+        Assert.True(done());
     }
 
     /// <summary>A route of about 556 m northward with a point 222 m along it.</summary>

@@ -23,18 +23,34 @@ public abstract class TestFolder : IDisposable
 /// </summary>
 public static class Ui
 {
-    /// <summary>Runs the body on an STA thread and rethrows what it threw.</summary>
+    private static readonly System.Collections.Concurrent.BlockingCollection<Action> Work = new();
+
+    /// <summary>
+    /// One STA thread for every UI test, as the program has one UI thread: Mono's WinForms posts
+    /// every awaited continuation to the first UI thread, so a second one would never see them.
+    /// </summary>
+    private static readonly Thread Loop = StartThread();
+
+    private static Thread StartThread()
+    {
+        var thread = new Thread(() => { foreach (var work in Work.GetConsumingEnumerable()) work(); }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return thread;
+    }
+
+    /// <summary>Runs the body on the UI thread and rethrows what it threw.</summary>
     public static void Sta(Action body)
     {
         Exception? failure = null;
-        var thread = new Thread(() =>
+        using var done = new ManualResetEventSlim();
+        Work.Add(() =>
         {
             try { body(); }
             catch (Exception ex) { failure = ex; }
+            finally { done.Set(); }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
+        done.Wait();
         if (failure is not null)
             throw new Exception(failure.Message, failure);
     }

@@ -9,6 +9,7 @@ bash stubs/Microsoft.Data.SqlClient/start-postgres.sh
 if [ -z "${DISPLAY:-}" ]; then
   Xvfb :99 -screen 0 1920x1200x24 >/dev/null 2>&1 &
   export DISPLAY=:99
+  sleep 1
 fi
 export MONO_IOMAP=all
 exec stubs/audioguide-module/run-with-shim.sh mono "$exe" "$@"

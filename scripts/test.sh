@@ -8,6 +8,7 @@ bash stubs/Microsoft.Data.SqlClient/start-postgres.sh
 if [ -z "${DISPLAY:-}" ]; then
   Xvfb :98 -screen 0 1280x1024x24 >/dev/null 2>&1 &
   export DISPLAY=:98
+  sleep 1
 fi
 export MONO_IOMAP=all
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net4*/ | tail -1)

@@ -173,7 +173,7 @@ namespace KayakAudioguide
             // 
             // btnCreateProject
             // 
-            btnCreateProject.Anchor = AnchorStyles.None;
+            btnCreateProject.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             btnCreateProject.Location = new Point(271, 15);
             btnCreateProject.Name = "btnCreateProject";
             btnCreateProject.Size = new Size(146, 27);
@@ -184,7 +184,7 @@ namespace KayakAudioguide
             // 
             // btnChercher
             // 
-            btnChercher.Anchor = AnchorStyles.None;
+            btnChercher.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             btnChercher.Location = new Point(547, 13);
             btnChercher.Name = "btnChercher";
             btnChercher.Size = new Size(139, 27);
@@ -195,7 +195,7 @@ namespace KayakAudioguide
             // 
             // btnSaveProject
             // 
-            btnSaveProject.Anchor = AnchorStyles.None;
+            btnSaveProject.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             btnSaveProject.Location = new Point(271, 44);
             btnSaveProject.Name = "btnSaveProject";
             btnSaveProject.Size = new Size(270, 27);
@@ -206,7 +206,7 @@ namespace KayakAudioguide
             // 
             // lblProject
             // 
-            lblProject.Anchor = AnchorStyles.None;
+            lblProject.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             lblProject.Location = new Point(547, 50);
             lblProject.Name = "lblProject";
             lblProject.Size = new Size(820, 21);
@@ -216,7 +216,7 @@ namespace KayakAudioguide
             // 
             // btnOpenProject
             // 
-            btnOpenProject.Anchor = AnchorStyles.None;
+            btnOpenProject.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             btnOpenProject.Location = new Point(423, 13);
             btnOpenProject.Name = "btnOpenProject";
             btnOpenProject.Size = new Size(118, 27);
@@ -227,7 +227,7 @@ namespace KayakAudioguide
             // 
             // txtProjectFolder
             // 
-            txtProjectFolder.Anchor = AnchorStyles.None;
+            txtProjectFolder.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             txtProjectFolder.Location = new Point(692, 15);
             txtProjectFolder.Name = "txtProjectFolder";
             txtProjectFolder.PlaceholderText = "Ex: C:\\KayakAudioguide\\Projets\\Provins";

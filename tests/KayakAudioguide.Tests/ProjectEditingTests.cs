@@ -52,7 +52,9 @@ public class ProjectEditingTests : TestFolder
     private static void OpenInLegacyForm(LegacyMainForm form, ProjectModel project)
     {
         Find<TextBox>(form, "txtProjectFolder").Text = project.ProjectFolder;
-        Find<Button>(form, "btnOpenProject").PerformClick();
+        var open = Find<Button>(form, "btnOpenProject");
+        Assert.True(Find<GroupBox>(form, "grpProject").ClientRectangle.Contains(open.Bounds), "Ouvrir hors du cadre Projet : " + open.Bounds);
+        open.PerformClick();
     }
 
     [Fact]

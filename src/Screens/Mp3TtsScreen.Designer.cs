@@ -519,6 +519,7 @@ namespace KayakAudioguide.Screens
             tableLayoutPanel7.Controls.Add(lblGain, 0, 1);
             tableLayoutPanel7.Controls.Add(lblVol, 0, 0);
             tableLayoutPanel7.Controls.Add(_nudTtsVolume, 1, 0);
+            tableLayoutPanel7.Dock = DockStyle.Top;
             tableLayoutPanel7.Location = new Point(3, 240);
             tableLayoutPanel7.Name = "tableLayoutPanel7";
             tableLayoutPanel7.RowCount = 2;

@@ -49,7 +49,8 @@ public static class Mp3Manager
     /// <summary>
     /// The next name is the highest four-digit prefix plus one, zero-padded. With 0001.mp3 and
     /// 0007.mp3 this gives 0008.mp3. An empty list gives 0001.mp3, and names without a numeric
-    /// prefix are ignored.
+    /// prefix are ignored. A name whose file is still in audio/mp3 (removed from the project only)
+    /// is skipped, so the next free number is taken.
     /// </summary>
     public static string GetNextMp3Name(ProjectModel project)
     {
@@ -64,7 +65,10 @@ public static class Mp3Manager
                 max = Math.Max(max, n);
             }
         }
-        return $"{(max + 1):D4}.mp3";
+        int next = max + 1;
+        while (File.Exists(ResolveProjectMp3Path(project, $"{next:D4}.mp3")))
+            next++;
+        return $"{next:D4}.mp3";
     }
 
     public static AudioItem ImportMp3(ProjectModel project, string sourceFilePath, string? title = null)
@@ -76,8 +80,6 @@ public static class Mp3Manager
         string newName = GetNextMp3Name(project);
         string dest = Path.Combine(folder, newName);
 
-        // This throws if a file with the generated name is already on disk but not listed in
-        // Audios.
         File.Copy(sourceFilePath, dest, overwrite: false);
 
         var item = new AudioItem

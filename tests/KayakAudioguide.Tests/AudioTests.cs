@@ -1,3 +1,4 @@
+using System.Drawing;
 using KayakAudioguide.Forms;
 using KayakAudioguide.Legacy;
 using KayakAudioguide.Models;
@@ -13,14 +14,14 @@ public class AudioTests : TestFolder
 
     private ProjectModel NewProject(string name) => AgnProjectFileService.CreateSkeleton(Path.Combine(Root, name), name);
 
-    /// <summary>A 2 s stereo 22.05 kHz MP3 of a 440 Hz tone at half scale.</summary>
-    private string ToneMp3()
+    /// <summary>A 2 s stereo 22.05 kHz MP3 of a 440 Hz tone, at half scale unless told.</summary>
+    private string ToneMp3(short amplitude = 16384)
     {
         var path = Path.Combine(Root, "tone.mp3");
         var pcm = new byte[22050 * 2 * 2 * 2];
         for (int i = 0; i < pcm.Length / 4; i++)
         {
-            var s = (short)(16384 * Math.Sin(2 * Math.PI * 440 * i / 22050));
+            var s = (short)(amplitude * Math.Sin(2 * Math.PI * 440 * i / 22050));
             pcm[4 * i] = pcm[4 * i + 2] = (byte)s;
             pcm[4 * i + 1] = pcm[4 * i + 3] = (byte)(s >> 8);
         }
@@ -56,17 +57,17 @@ public class AudioTests : TestFolder
     }
 
     [Fact]
-    public void Next_name_follows_the_highest_numbered_mp3_and_an_import_never_overwrites_a_file()
+    public void Next_name_follows_the_highest_numbered_mp3_and_an_import_skips_a_file_kept_on_disk()
     {
         var project = NewProject("Noms");
         project.Audios.AddRange([new AudioItem { File = "0001.mp3" }, new AudioItem { File = "0007.mp3" }, new AudioItem { File = "intro.mp3" }]);
         Assert.Equal("0008.mp3", Mp3Manager.GetNextMp3Name(project));
 
-        // A file removed from the project only stays on disk under the name the next import gets.
+        // A file removed from the project only stays on disk: the next import takes the next free name.
         File.WriteAllText(Mp3Manager.ResolveProjectMp3Path(project, "0008.mp3"), "gardé");
-        Assert.ThrowsAny<IOException>(() => Mp3Manager.ImportMp3(project, SampleMp3));
+        Assert.Equal("0009.mp3", Mp3Manager.ImportMp3(project, SampleMp3).File);
         Assert.Throws<FileNotFoundException>(() => Mp3Manager.ImportMp3(project, Path.Combine(Root, "absent.mp3")));
-        Assert.Equal(3, project.Audios.Count);
+        Assert.Equal(4, project.Audios.Count);
         Assert.Equal("gardé", File.ReadAllText(Mp3Manager.ResolveProjectMp3Path(project, "0008.mp3")));
     }
 
@@ -153,7 +154,7 @@ public class AudioTests : TestFolder
     private ProjectModel ProjectWithTwoMp3AndAPoint(string name)
     {
         var project = NewProject(name);
-        Mp3Manager.ImportMp3(project, ToneMp3(), "Pont");
+        Mp3Manager.ImportMp3(project, ToneMp3(4096), "Pont");
         Mp3Manager.ImportMp3(project, SampleMp3, "Plage");
         project.Rules.Add(new RuleModel { Id = "R001", Name = "Pont", Lat = 45.1, Lon = 5.2, RadiusM = 40, Mp3 = ["0001.mp3"] });
         ProjectStore.Save(project);
@@ -195,7 +196,7 @@ public class AudioTests : TestFolder
     }
 
     [Fact]
-    public void Mp3_step_lists_system_sounds_boosts_one_and_deletes_project_mp3s()
+    public void Mp3_step_boosts_at_its_gain_box_lists_system_sounds_and_deletes_project_mp3s()
     {
         var project = ProjectWithTwoMp3AndAPoint("Etape");
         OnUiThread(() => new MainShellForm(), (shell, find, setDeleteChoice) =>
@@ -206,12 +207,25 @@ public class AudioTests : TestFolder
             Assert.Equal(23, system.Items.Count);
             Assert.NotEmpty(((ComboBox)find("_cbbVoices")).Items);
 
+            // The Gain box is the control a click at its centre reaches.
+            var gain = (NumericUpDown)find("_nudTtsGain");
+            var click = gain.PointToScreen(new Point(gain.Width / 2, gain.Height / 2));
+            Control hit = shell;
+            while (hit.GetChildAtPoint(hit.PointToClient(click)) is { } child)
+                hit = child;
+            Assert.True(hit == gain || gain.Contains(hit), "Gain caché sous " + hit.Name);
+            gain.Value = 250;
+            var before = Measure(Mp3Manager.ResolveProjectMp3Path(project, "0001.mp3"));
+            var list = (ListBox)find("_lstMp3");
+            list.SelectedIndex = 0;
+            ((Button)find("_btnBoostMp3")).PerformClick();
+            Assert.InRange(Measure(Mp3Manager.ResolveProjectMp3Path(project, "0001.mp3")).Rms / before.Rms, 2.3, 2.7);
+
             system.SelectedItem = "init.mp3";
             ((Button)find("_btnBoostSystemMp3")).PerformClick();
             var boosted = Measure(Mp3Manager.ResolveSystemMp3Path(project, "init.mp3"));
             Assert.Equal((44100, 1), (boosted.Format.SampleRate, boosted.Format.Channels));
 
-            var list = (ListBox)find("_lstMp3");
             list.SelectedIndex = 1;
             setDeleteChoice("Retirer du projet");
             ((Button)find("_btnDeleteMp3")).PerformClick();

@@ -46,8 +46,8 @@ public sealed class MainShellForm : Form
         }
 
         var mnuProject = new ToolStripMenuItem("Projet");
-        mnuProject.DropDownItems.Add("Nouveau projet...", null, (_, _) => NewProject());
-        mnuProject.DropDownItems.Add("Ouvrir un dossier projet...", null, (_, _) => OpenProjectFolder());
+        mnuProject.DropDownItems.Add("Nouveau projet...", null, async (_, _) => await RunAsync(NewProject));
+        mnuProject.DropDownItems.Add("Ouvrir un dossier projet...", null, async (_, _) => await RunAsync(OpenProjectFolder));
         mnuProject.DropDownItems.Add("Ouvrir un fichier .agn...", null, async (_, _) => await RunAsync(OpenAgnFromDialogAsync));
         mnuProject.DropDownItems.Add(_mnuRecent);
         mnuProject.DropDownItems.Add("Enregistrer", null, async (_, _) => await RunAsync(SaveProjectAsync));
@@ -194,8 +194,9 @@ public sealed class MainShellForm : Form
         if (dialog.ShowDialog(this) != DialogResult.OK)
             return;
 
+        var project = ProjectStore.Load(dialog.SelectedPath);
         _session.SetCurrentAgnFilePath(null);
-        _session.SetCurrentProject(ProjectStore.Load(dialog.SelectedPath));
+        _session.SetCurrentProject(project);
     }
 
     private async Task OpenAgnFromDialogAsync()
@@ -261,6 +262,8 @@ public sealed class MainShellForm : Form
                 async (_, _) => await RunAsync(() => OpenAgnAsync(entry.AgnPath)));
         _mnuRecent.Enabled = _mnuRecent.DropDownItems.Count > 0;
     }
+
+    private Task RunAsync(Action action) => RunAsync(() => { action(); return Task.CompletedTask; });
 
     private async Task RunAsync(Func<Task> action)
     {

@@ -46,6 +46,56 @@ public class ShellTests : TestFolder
         });
     }
 
+    private static IEnumerable<Control> AllControls(Control root)
+        => root.Controls.Cast<Control>().SelectMany(c => AllControls(c).Prepend(c));
+
+    [Fact]
+    public void Opening_a_folder_whose_project_json_is_damaged_shows_the_error_and_keeps_the_current_project()
+    {
+        var project = AgnProjectFileService.CreateSkeleton(Path.Combine(Root, "Actuel"), "Actuel");
+        // The folder browser opens on the projects folder and only walks folders under the home folder.
+        var damaged = Path.Combine(AgnProjectFileService.ProjectsRoot, "abime-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(damaged);
+        File.WriteAllText(Path.Combine(damaged, "project.json"), "{ pas du json");
+        try
+        {
+            Ui.Run(() => new MainShellForm(), shell =>
+            {
+                shell.Session.SetCurrentProject(project);
+                var errors = 0;
+                using var user = new System.Windows.Forms.Timer { Interval = 100 };
+                user.Tick += (_, _) =>
+                {
+                    foreach (var open in Application.OpenForms.Cast<Form>().Where(f => f != shell).ToList())
+                    {
+                        var tree = AllControls(open).OfType<TreeView>().SingleOrDefault();
+                        if (tree is not null)
+                        {
+                            tree.GetType().GetProperty("SelectedPath")!.SetValue(tree, damaged);
+                            AllControls(open).OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+                        }
+                        else if (open.GetType().Name.Contains("MessageBox"))
+                        {
+                            errors++;
+                            open.DialogResult = DialogResult.OK;
+                        }
+                    }
+                };
+                user.Start();
+
+                var menu = (ToolStripMenuItem)shell.MainMenuStrip!.Items[0];
+                menu.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "Ouvrir un dossier projet...").PerformClick();
+
+                Assert.Equal(1, errors);
+                Assert.Same(project, shell.Session.CurrentProject);
+            });
+        }
+        finally
+        {
+            Directory.Delete(damaged, true);
+        }
+    }
+
     [Fact]
     public void Admin_mode_needs_the_admin_credentials()
     {

@@ -144,9 +144,8 @@ namespace KayakAudioguide
             //    recalculer l'ordre proprement ensuite.
             var newPoint = new RoutePointModel { Order = 0, Lat = lat, Lon = lon };
             // With two or more points and finite coordinates, the first segment tested always
-            // beats double.MaxValue, so insertIndex lies between 1 and Count-1 and a click never
-            // appends at the end. A click beyond the last point lands between the second-to-last
-            // and the last point.
+            // beats double.MaxValue, so insertIndex lies between 1 and Count-1, or is Count for a
+            // click beyond the last point, which extends the route at its end.
             pts.Insert(insertIndex, newPoint);
 
             // 4. On réindexe toute la liste proprement (1, 2, 3, ...)
@@ -206,6 +205,12 @@ namespace KayakAudioguide
                     // car dans la liste finale ça donnera :
                     // p0, p1, newPoint, p2, p3...
                     bestInsertAfterIndex = i + 1;
+
+                    // Sur le dernier segment, un clic au-delà du dernier point (projection après p2)
+                    // prolonge le parcours : le point est ajouté à la fin.
+                    double k = Math.Cos(p2.Lat * Math.PI / 180.0);
+                    if (i == pts.Count - 2 && (lon - p2.Lon) * (p2.Lon - p1.Lon) * k * k + (lat - p2.Lat) * (p2.Lat - p1.Lat) > 0)
+                        bestInsertAfterIndex = pts.Count;
                 }
             }
 
@@ -918,11 +923,21 @@ namespace KayakAudioguide
             var name = Path.GetFileName(src);
             var dest = Path.Combine(systemFolder, name);
 
-            // copie (écrase si même nom)
-            File.Copy(src, dest, overwrite: true);
+            try
+            {
+                // stop audio avant import : le fichier du même nom peut être en lecture
+                StopMp3Playback();
 
-            RefreshSystemMp3List();
-            MessageBox.Show("Son système importé ✅");
+                // copie (écrase si même nom)
+                File.Copy(src, dest, overwrite: true);
+
+                RefreshSystemMp3List();
+                MessageBox.Show("Son système importé ✅");
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Erreur import son système");
+            }
         }
         private void btnAddPoint_Click(object sender, EventArgs e) => AddPoint();
         private void btnApplyEdit_Click(object sender, EventArgs e) => ApplyEditSelectedRule();

@@ -212,12 +212,12 @@ namespace KayakAudioguide
         private double GetSimulationSpeedMps()
         {
             if (CBBsimSpeedMps.SelectedItem == null)
-                return Convert.ToDouble(Math.Round(decimal.Parse("1.4", CultureInfo.InvariantCulture) * decimal.Parse(numSimSpeedX.Value.ToString())));
+                return Convert.ToDouble(decimal.Parse("1.4", CultureInfo.InvariantCulture) * decimal.Parse(numSimSpeedX.Value.ToString()));
 
             string text = CBBsimSpeedMps.SelectedItem.ToString() ?? "";
             int idx = text.IndexOf('=');
             if (idx < 0)
-                return Convert.ToDouble(Math.Round(decimal.Parse("1.4", CultureInfo.InvariantCulture) * decimal.Parse(numSimSpeedX.Value.ToString())));
+                return Convert.ToDouble(decimal.Parse("1.4", CultureInfo.InvariantCulture) * decimal.Parse(numSimSpeedX.Value.ToString()));
 
             string raw = text.Substring(idx + 1)
                               .Replace("m/s", "")
@@ -225,9 +225,9 @@ namespace KayakAudioguide
                               .Trim();
 
             if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) && v > 0.1)
-                return Convert.ToDouble(Math.Round(decimal.Parse(v.ToString()) * decimal.Parse(numSimSpeedX.Value.ToString())));
+                return Convert.ToDouble(decimal.Parse(v.ToString()) * decimal.Parse(numSimSpeedX.Value.ToString()));
 
-            return Convert.ToDouble(Math.Round(decimal.Parse("1.4", CultureInfo.InvariantCulture) * decimal.Parse(numSimSpeedX.Value.ToString())));
+            return Convert.ToDouble(decimal.Parse("1.4", CultureInfo.InvariantCulture) * decimal.Parse(numSimSpeedX.Value.ToString()));
         }
 
         private double GetSpeedMps()

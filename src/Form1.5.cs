@@ -161,9 +161,7 @@ namespace KayakAudioguide
                         trkSeg
                     );
 
-                gpx.Add(trk);
-
-                // Export des points audio en waypoints GPX
+                // Export des points audio en waypoints GPX (GPX 1.1 : les wpt avant le trk)
                 if (_project.Rules != null)
                 {
                     // Each rule becomes one waypoint named "Id - Name". A null Mp3 list gives an
@@ -186,6 +184,8 @@ namespace KayakAudioguide
                         );
                     }
                 }
+
+                gpx.Add(trk);
 
                 var docGpx = new System.Xml.Linq.XDocument(
                     new System.Xml.Linq.XDeclaration("1.0", "UTF-8", "yes"),
@@ -220,7 +220,7 @@ namespace KayakAudioguide
             var freshProject = KayakAudioguide.Services.ProjectStore.Load(_project.ProjectFolder);
             _project = freshProject;
 
-            var win = new GestionSecoursAlertesDialog(freshProject, _alertService);
+            using var win = new GestionSecoursAlertesDialog(freshProject, _alertService);
             win.ShowDialog(this);
 
             lblProject.Text = $"Projet: {_project.Name} | ID: {_project.ProjectId} | Dossier: {_project.ProjectFolder}";

@@ -241,8 +241,8 @@ public partial class Form1 : Form
     private NAudio.Wave.IWavePlayer? _mp3Out;
     private AudioFileReader? _mp3Reader;
     private string? _currentMp3Path;
-    private const string AlertSqlConnectionString =
-        "Server=192.168.1.52,1533;Database=DORREZA;User Id=sa;Password=<password>;TrustServerCertificate=True;Encrypt=False;";
+    private static readonly string AlertSqlConnectionString =
+        System.Configuration.ConfigurationManager.ConnectionStrings["DORREZA"].ConnectionString;
     // ================= TTS PREVIEW =================
     private System.Speech.Synthesis.SpeechSynthesizer _previewSynth;
     private bool _isPreviewPlaying = false;

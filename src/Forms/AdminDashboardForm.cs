@@ -10,10 +10,13 @@ namespace KayakAudioguide.Forms;
 
 public sealed class AdminDashboardForm : Form
 {
-    private const string AdminSqlConnectionString =
-        "Server=203.0.113.52,1533;Database=DORREZA;User Id=sa;Password=<db-password>;TrustServerCertificate=True;Encrypt=False;";
+    private static readonly string AdminSqlConnectionString =
+        System.Configuration.ConfigurationManager.ConnectionStrings["DORREZA"].ConnectionString;
 
     private bool _modulesMapReady;
+    // Bold fonts of the grids' cell formatting, made once rather than on every repaint.
+    private Font? _modulesBoldFont;
+    private Font? _eventsBoldFont;
     private bool _modulesRefreshInProgress;
     private readonly ModulesRepository _modulesRepository = new(AdminSqlConnectionString);
     private readonly FirmwareVersionsRepository _firmwareRepository = new(AdminSqlConnectionString);
@@ -504,12 +507,12 @@ public sealed class AdminDashboardForm : Form
         _btnSav.Click += async (_, _) => await OpenSavAsync();
         _btnModuleCertificate.Click += (_, _) => GenerateSelectedModuleCertificate();
         _btnWorkshopChecklist.Click += (_, _) => GenerateSelectedModuleWorkshopChecklist();
-        _btnRenameModule.Click += async (_, _) => await RenameSelectedModuleAsync();
+        _btnRenameModule.Click += async (_, _) => await RunModuleActionAsync(RenameSelectedModuleAsync);
         _btnOpenOta.Click += (_, _) => OpenOtaMonitor();
         _btnModuleHistory.Click += (_, _) => ShowSelectedModuleDetails();
         _btnLocateModule.Click += (_, _) => LocateSelectedModule();
-        _btnResetOtaStatus.Click += async (_, _) => await ResetSelectedModuleOtaAsync();
-        _btnDeactivateModule.Click += async (_, _) => await DeactivateSelectedModuleAsync();
+        _btnResetOtaStatus.Click += async (_, _) => await RunModuleActionAsync(ResetSelectedModuleOtaAsync);
+        _btnDeactivateModule.Click += async (_, _) => await RunModuleActionAsync(DeactivateSelectedModuleAsync);
         _btnRefreshEvents.Click += async (_, _) => await LoadEventsAsync();
         _eventsGrid.CellFormatting += EventsGrid_CellFormatting;
         _eventsGrid.CellDoubleClick += (_, e) =>
@@ -741,6 +744,22 @@ public sealed class AdminDashboardForm : Form
         }
     }
 
+    /// <summary>
+    /// Runs a module button's work; a database failure is shown in a message box instead of
+    /// escaping the async handler and ending the program.
+    /// </summary>
+    private async Task RunModuleActionAsync(Func<Task> action)
+    {
+        try
+        {
+            await action();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message, "Modules", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        }
+    }
+
     private async Task RenameSelectedModuleAsync()
     {
         var module = GetSelectedModule();
@@ -913,12 +932,12 @@ public sealed class AdminDashboardForm : Form
         if (column.DataPropertyName == nameof(ModuleFleetModel.BatteryDisplay) && module.Batterie == -1)
         {
             style.ForeColor = Color.FromArgb(29, 78, 216);
-            style.Font = new Font(_modulesGrid.Font, FontStyle.Bold);
+            style.Font = _modulesBoldFont ??= new Font(_modulesGrid.Font, FontStyle.Bold);
         }
 
         if (column.DataPropertyName == nameof(ModuleFleetModel.EtatDisplay))
         {
-            style.Font = new Font(_modulesGrid.Font, FontStyle.Bold);
+            style.Font = _modulesBoldFont ??= new Font(_modulesGrid.Font, FontStyle.Bold);
         }
     }
 
@@ -945,7 +964,7 @@ public sealed class AdminDashboardForm : Form
 
         if (_eventsGrid.Columns[e.ColumnIndex].DataPropertyName == nameof(SystemEventModel.Severity))
         {
-            style.Font = new Font(_eventsGrid.Font, FontStyle.Bold);
+            style.Font = _eventsBoldFont ??= new Font(_eventsGrid.Font, FontStyle.Bold);
         }
     }
 

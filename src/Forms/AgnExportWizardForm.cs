@@ -45,6 +45,8 @@ namespace KayakAudioguide.Forms
             RefreshSummary();
             RefreshCoverPreview();
             RefreshButtons();
+            // The PictureBox does not dispose its image, which keeps the cover file locked.
+            Disposed += (_, _) => _coverPreview.Image?.Dispose();
         }
 
         private void BuildTabs()
@@ -67,7 +69,9 @@ namespace KayakAudioguide.Forms
                 // runs without being awaited, so the RefreshButtons below runs first and
                 // RefreshValidationAsync refreshes the buttons again when it finishes.
                 if (_tabs.SelectedIndex == 3)
-                    _ = RefreshValidationAsync();
+                    _ = RefreshValidationAsync().ContinueWith(
+                        t => _txtValidation.Text = "Validation impossible : " + t.Exception!.GetBaseException().Message,
+                        CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.FromCurrentSynchronizationContext());
                 RefreshButtons();
             };
             Controls.Add(_tabs);

@@ -40,7 +40,7 @@ namespace KayakAudioguide.Forms
             // same BindingList is refilled each time.
             Shown += async (_, _) =>
             {
-                await LoadOtaHistoryAsync();
+                await RunAsync(LoadOtaHistoryAsync);
             };
         }
 
@@ -91,9 +91,9 @@ namespace KayakAudioguide.Forms
             var locate = new Button { Text = "Localiser sur carte", AutoSize = true };
             locate.Click += (_, _) => LocateOnMap();
             var refresh = new Button { Text = "Historique OTA", AutoSize = true };
-            refresh.Click += async (_, _) => await LoadOtaHistoryAsync();
+            refresh.Click += async (_, _) => await RunAsync(LoadOtaHistoryAsync);
             var rename = new Button { Text = "Renommer module", AutoSize = true };
-            rename.Click += async (_, _) => await RenameModuleAsync();
+            rename.Click += async (_, _) => await RunAsync(RenameModuleAsync);
             // With RightToLeft flow, the first button added sits furthest right, so the order on
             // screen from the right is close, locate, history, rename.
             actions.Controls.Add(close);
@@ -213,6 +213,22 @@ namespace KayakAudioguide.Forms
                 TextAlign = System.Drawing.ContentAlignment.MiddleLeft
             }, 0, 1);
             return card;
+        }
+
+        /// <summary>
+        /// Runs the work of an async event handler; a database failure is shown in a message box
+        /// instead of escaping the handler and ending the program.
+        /// </summary>
+        private async System.Threading.Tasks.Task RunAsync(System.Func<System.Threading.Tasks.Task> action)
+        {
+            try
+            {
+                await action();
+            }
+            catch (System.Exception ex)
+            {
+                MessageBox.Show(this, ex.Message, "Details module", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
         }
 
         private async System.Threading.Tasks.Task LoadOtaHistoryAsync()

@@ -23,6 +23,8 @@ public sealed class RecetteV1Form : Form
     private readonly Button _btnExcel = new();
     private readonly Button _btnPrint = new();
     private readonly Button _btnReset = new();
+    // Bold font of PASS/FAIL cells, made once rather than on every repaint.
+    private Font? _boldGridFont;
 
     public RecetteV1Form()
     {
@@ -515,12 +517,12 @@ public sealed class RecetteV1Form : Form
             if (string.Equals(item.Resultat, "PASS", StringComparison.OrdinalIgnoreCase))
             {
                 style.ForeColor = Color.FromArgb(22, 101, 52);
-                style.Font = new Font(_grid.Font, FontStyle.Bold);
+                style.Font = _boldGridFont ??= new Font(_grid.Font, FontStyle.Bold);
             }
             else if (string.Equals(item.Resultat, "FAIL", StringComparison.OrdinalIgnoreCase))
             {
                 style.ForeColor = Color.FromArgb(185, 28, 28);
-                style.Font = new Font(_grid.Font, FontStyle.Bold);
+                style.Font = _boldGridFont ??= new Font(_grid.Font, FontStyle.Bold);
             }
         }
     }

@@ -370,7 +370,9 @@ public sealed class AudioguideUploader : IDisposable
         {
             // Read can return fewer bytes than asked for, hence the loop until offset reaches
             // size.
-            int n = _port.BaseStream.Read(data, offset, size - offset);
+            // SerialPort.Read takes first the bytes ReadLine already pulled into the port's own
+            // buffer with the SIZE line, which BaseStream.Read would skip.
+            int n = _port.Read(data, offset, size - offset);
             if (n <= 0)
                 throw new System.IO.IOException("Lecture interrompue pendant GET.");
 

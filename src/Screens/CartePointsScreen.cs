@@ -86,6 +86,9 @@ namespace KayakAudioguide.Screens
         private ProjectModel? CurrentProject => _session.CurrentProject;
         private void Session_CurrentProjectChanged(object? sender, EventArgs e)
         {
+            // The selected point belongs to the previous project: Apply must not reach a rule of
+            // the new one that has the same id.
+            ResetPointEditorState();
             TriggerMapRefreshFromCurrentProject();
         }
 

@@ -1171,17 +1171,16 @@ public sealed partial class EndRouteScreen : UserControl, IWizardScreen, IProjec
 
         // Examples with +33 selected: "06 12 34 56 78" becomes "+33612345678" (national 0
         // replaced), "0033612345678" becomes "+33612345678" (00 prefix), "33612345678" becomes
-        // "+33612345678" (starts with a supported code), and "612345678" becomes "+33612345678".
-        // Any supported code is accepted at the start, not only the selected one, so "34…" typed
-        // with +33 selected becomes a +34 number. A number already starting with '+' is kept as
-        // is.
+        // "+33612345678" (starts with the selected code), and "612345678" becomes "+33612345678".
+        // Only the selected code is recognised at the start, so an Italian "347…" stays a +39
+        // number. A number already starting with '+' is kept as is.
         if (!phone.StartsWith("+", StringComparison.Ordinal))
         {
             if (phone.StartsWith("00", StringComparison.Ordinal))
                 phone = "+" + phone[2..];
             else if (phone.StartsWith("0", StringComparison.Ordinal))
                 phone = indicatif + phone[1..];
-            else if (SupportedDialCodes.Any(c => phone.StartsWith(c.Code[1..], StringComparison.Ordinal)))
+            else if (phone.StartsWith(indicatif[1..], StringComparison.Ordinal))
                 phone = "+" + phone;
             else
                 phone = indicatif + phone;

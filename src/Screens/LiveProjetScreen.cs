@@ -8,7 +8,7 @@ namespace KayakAudioguide.Screens
 {
     public sealed class LiveProjetScreen : UserControl, IWizardScreen
     {
-        private const string LiveSqlConnectionString = "Server=192.168.1.52,1533;Database=DORREZA;User Id=sa;Password=<password>;TrustServerCertificate=False;Encrypt=True;";
+        private static readonly string LiveSqlConnectionString = System.Configuration.ConfigurationManager.ConnectionStrings["DORREZA"].ConnectionString;
         private readonly ProjectSession _session;
         private SuiviTempsReelControl? _liveControl;
 

@@ -6,7 +6,7 @@ namespace KayakAudioguide.Screens;
 
 public sealed class ParcModulesScreen : UserControl
 {
-    private readonly ModuleProductionRepository _repository = new("Server=sql-server.example,1533;Database=DORREZA;User Id=<SQL_USER>;Password=<SQL_PASSWORD>;TrustServerCertificate=True;Encrypt=False;");
+    private readonly ModuleProductionRepository _repository = new(System.Configuration.ConfigurationManager.ConnectionStrings["DORREZA"].ConnectionString);
     private readonly BindingSource _bindingSource = new();
     private readonly TextBox _txtSearchImei = new();
     private readonly ComboBox _cmbEtatProduction = new();
@@ -29,6 +29,8 @@ public sealed class ParcModulesScreen : UserControl
     {
         BuildUi();
         WireEvents();
+        // Disposing the timer stops it, so a closed screen no longer queries the database.
+        Disposed += (_, _) => _autoRefreshTimer.Dispose();
         // The task is discarded because LoadModulesAsync reports its own failures in a message
         // box.
         _ = LoadModulesAsync();

@@ -12,7 +12,7 @@ namespace KayakAudioguide.Screens
 {
     public sealed partial class SecoursAlertesScreen : UserControl, IWizardScreen
     {
-        private const string AlertSqlConnectionString = "Server=203.0.113.52,1533;Database=DORREZA;User Id=sa;Password=<password>;TrustServerCertificate=True;Encrypt=True;";
+        private static readonly string AlertSqlConnectionString = System.Configuration.ConfigurationManager.ConnectionStrings["DORREZA"].ConnectionString;
 
         private readonly ProjectSession _session;
         private readonly AlertService _alertService;

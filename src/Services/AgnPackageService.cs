@@ -29,9 +29,10 @@ public class AgnPackageService
         if (report.HasBlockingErrors)
             throw new InvalidDataException(report.ToDisplayText("Export AGN bloque"));
 
-        // When the output path has no directory part and GetDirectoryName returns null, the source
-        // folder is created instead.
-        Directory.CreateDirectory(Path.GetDirectoryName(outputAgnFile) ?? sourceProjectFolder);
+        // When the output path has no directory part (GetDirectoryName gives null or an empty
+        // string), the source folder is created instead and the file goes to the current folder.
+        var outputFolder = Path.GetDirectoryName(outputAgnFile);
+        Directory.CreateDirectory(string.IsNullOrEmpty(outputFolder) ? sourceProjectFolder : outputFolder);
         if (!outputAgnFile.EndsWith(".agn", StringComparison.OrdinalIgnoreCase))
             outputAgnFile += ".agn";
         // The existing file is removed so FileMode.CreateNew below does not fail.
@@ -49,7 +50,7 @@ public class AgnPackageService
         // Root JSON files come first. Import looks up root names before the data/ copies, so these
         // are the ones read back.
         await WriteJsonEntryAsync(zip, "manifest.json", BuildManifest(context)).ConfigureAwait(false);
-        await WriteJsonEntryAsync(zip, "project.json", BuildPortableProjectPayload(context.Project)).ConfigureAwait(false);
+        await WriteJsonEntryAsync(zip, "project.json", BuildPortableProjectPayload(context.Project, ResolveCoverPath(context))).ConfigureAwait(false);
         await CopyFileEntryAsync(zip, context.ConfigJsonPath, "config.json").ConfigureAwait(false);
         await CopyFileEntryAsync(zip, context.PointsJsonPath, "points.json").ConfigureAwait(false);
 
@@ -282,7 +283,7 @@ public class AgnPackageService
         };
     }
 
-    private static object BuildPortableProjectPayload(ProjectModel project)
+    private static object BuildPortableProjectPayload(ProjectModel project, string? cover)
         => new
         {
             version = project.Version,
@@ -296,7 +297,8 @@ public class AgnPackageService
             projectVersion = project.ProjectVersion ?? "",
             tenantCode = project.TenantCode ?? "DEFAULT",
             alertProfileCode = ResolveAlertProfileCode(project),
-            coverImage = "cover.png",
+            // Names the cover entry that AddCoverAsync writes: cover.jpg for a .jpg/.jpeg source.
+            coverImage = cover is not null && (cover.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) || cover.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase)) ? "cover.jpg" : "cover.png",
             audios = project.Audios.Select(a => new { file = a.File, title = a.Title, sourceText = a.SourceText }).ToList(),
             routePoints = project.RoutePoints.Select(p => new { order = p.Order, lat = p.Lat, lon = p.Lon, alt = p.Alt }).ToList(),
             rules = project.Rules.Select(r => new { id = r.Id, name = r.Name, type = r.Type, lat = r.Lat, lon = r.Lon, radiusM = r.RadiusM, mp3 = r.Mp3 }).ToList(),
@@ -383,10 +385,14 @@ public class AgnPackageService
             return;
         }
 
-        // A cover is generated only when no image file was found.
+        // A cover is generated only when no image file was found. The PNG encoder needs a seekable
+        // stream, which a zip entry is not, so the image is encoded in memory first.
         using var entry = archive.CreateEntry("cover.png", CompressionLevel.Optimal).Open();
         using var bitmap = CreateDefaultCover(context.Project);
-        bitmap.Save(entry, System.Drawing.Imaging.ImageFormat.Png);
+        using var png = new MemoryStream();
+        bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+        png.Position = 0;
+        await png.CopyToAsync(entry).ConfigureAwait(false);
     }
 
     /// <summary>

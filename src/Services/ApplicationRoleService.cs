@@ -5,8 +5,9 @@ namespace KayakAudioguide.Services
 {
     public static class ApplicationRoleService
     {
-        private const string TemporaryAdminLogin = "admin.user";
-        private const string TemporaryAdminPassword = "CHANGE_ME_ADMIN_PASSWORD";
+        // The admin account lives in the application settings (App.config), not in the code.
+        private static readonly string TemporaryAdminLogin = System.Configuration.ConfigurationManager.AppSettings["TemporaryAdminLogin"];
+        private static readonly string TemporaryAdminPassword = System.Configuration.ConfigurationManager.AppSettings["TemporaryAdminPassword"];
 
         private static Role _currentRole;
 
@@ -59,6 +60,7 @@ namespace KayakAudioguide.Services
                 return true;
 
             MessageBox.Show(
+                owner,
                 "Cette fonctionnalite est reservee au mode administrateur.",
                 "Mode administrateur",
                 MessageBoxButtons.OK,

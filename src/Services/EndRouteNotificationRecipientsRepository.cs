@@ -89,7 +89,7 @@ namespace KayakAudioguide.Services
             {
                 // Any failure, including cancellation, undoes the deactivation as well as the
                 // inserts, so the previous active set remains.
-                await tx.RollbackAsync(cancellationToken).ConfigureAwait(false);
+                await tx.RollbackAsync(CancellationToken.None).ConfigureAwait(false);
                 throw;
             }
         }

@@ -70,7 +70,13 @@ ORDER BY FirmwareCode, ModuleType, Version DESC, CreatedAtUtc DESC;",
             results.Add(ReadFirmwareVersion(reader));
         }
 
-        return results;
+        // Version is a text column, so SQL sorts 1.9 before 1.10: each group, kept in SQL order,
+        // is sorted again on the version number (a version that does not parse keeps its place
+        // after the numbered ones).
+        return results
+            .GroupBy(f => (f.FirmwareCode, f.FirmwareVariant, f.ModuleType))
+            .SelectMany(g => g.OrderByDescending(f => System.Version.TryParse(f.Version, out var number) ? number : null))
+            .ToList();
     }
 
     public Task<int> AddFirmwareVersionAsync(

@@ -161,7 +161,7 @@ WHERE m.IMEI = @Imei;", cn);
 SET
     EtatProduction = @EtatProduction,
     VersionFirmware = @VersionFirmware,
-    DateDerniereConnexionUtc = SYSDATETIME(),
+    DateDerniereConnexionUtc = SYSUTCDATETIME(),
     Commentaire = @Commentaire
 WHERE IMEI = @Imei;
 
@@ -232,7 +232,7 @@ WHERE m.IMEI = @Imei;", cn);
 SET
     ProjectId = @ProjectId,
     EtatProduction = @EtatProduction,
-    DateDerniereConnexionUtc = SYSDATETIME(),
+    DateDerniereConnexionUtc = SYSUTCDATETIME(),
     Commentaire = @Commentaire
 WHERE IMEI = @Imei;
 
@@ -283,7 +283,7 @@ WHERE m.IMEI = @Imei;", cn);
             await using var cmd = new SqlCommand(@"UPDATE dbo.Modules
 SET
     EtatProduction = @EtatProduction,
-    DateDerniereConnexionUtc = SYSDATETIME()
+    DateDerniereConnexionUtc = SYSUTCDATETIME()
 WHERE IMEI = @Imei;
 
 INSERT INTO dbo.Modules_History
@@ -394,7 +394,7 @@ WHERE m.IMEI = @Imei;
 UPDATE dbo.Modules
 SET
     EtatProduction = @NewState,
-    DateDerniereConnexionUtc = SYSDATETIME()
+    DateDerniereConnexionUtc = SYSUTCDATETIME()
 WHERE IMEI = @Imei;
 
 INSERT INTO dbo.Modules_History

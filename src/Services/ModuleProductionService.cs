@@ -374,6 +374,7 @@ namespace KayakAudioguide.Services
             CancellationToken cancellationToken)
         {
             Exception? lastException = null;
+            Task? put = null;
 
             // Each file gets two attempts. A timeout, a cancellation or a transport error is
             // caught the same way, and only the last one is rethrown.
@@ -383,8 +384,8 @@ namespace KayakAudioguide.Services
                 {
                     // The timeout only ends the wait. The PutFile call is not interrupted and
                     // keeps running on its thread-pool thread.
-                    await Task.Run(() => uploader.PutFile(localFile, remoteFile), cancellationToken)
-                              .WaitAsync(_putTimeout, cancellationToken);
+                    put = Task.Run(() => uploader.PutFile(localFile, remoteFile), cancellationToken);
+                    await put.WaitAsync(_putTimeout, cancellationToken);
 
                     return;
                 }
@@ -392,6 +393,9 @@ namespace KayakAudioguide.Services
                 {
                     lastException = ex;
                     log?.Invoke($"IMEI={task.Module.Imei} → PUT échec {Path.GetFileName(remoteFile)} tentative {attempt}/2 : {ex.Message}");
+                    // A PutFile still running after the wait ends before the uploader is used again
+                    // or disposed, so two transfers never share the serial port.
+                    await put!.ContinueWith(_ => { }, TaskScheduler.Default);
                 }
             }
 

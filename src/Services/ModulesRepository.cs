@@ -91,7 +91,7 @@ namespace KayakAudioguide.Services
             // NULL. Battery, signal and position are always overwritten, even with NULL. Nom is
             // only filled when empty, with "Module <IMEI>". Firmware is written under both column
             // pairs so either name read by the select sees the same value.
-            const string sql = @"MERGE dbo.Modules AS target
+            const string sql = @"MERGE dbo.Modules WITH (HOLDLOCK) AS target
 USING (SELECT @Imei AS IMEI) AS source
 ON target.IMEI = source.IMEI
 WHEN MATCHED THEN
@@ -367,7 +367,7 @@ VALUES
             }
             catch
             {
-                await tx.RollbackAsync(ct);
+                await tx.RollbackAsync(CancellationToken.None);
                 throw;
             }
         }

@@ -87,7 +87,7 @@ public sealed class ProjectRuntimeConfigSqlService
     {
         try
         {
-            var runtimeService = new ProjectRuntimeConfigSqlService("Server=192.168.1.52,1533;Database=DORREZA;User Id=sa;Password=<DB_PASSWORD>;TrustServerCertificate=True;Encrypt=False;");
+            var runtimeService = new ProjectRuntimeConfigSqlService(System.Configuration.ConfigurationManager.ConnectionStrings["DORREZA"].ConnectionString);
             runtimeService.UpsertAsync(project).GetAwaiter().GetResult();
 
             log?.Invoke($"[RUNTIME SQL] Configuration projet synchronisée pour {project.ProjectId}.");

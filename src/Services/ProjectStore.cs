@@ -155,7 +155,7 @@ public static class ProjectStore
             return;
         }
 
-        var connectionString = "Server=192.168.1.52,1533;Database=DORREZA;User Id=sa;Password=<DB_PASSWORD>;TrustServerCertificate=True;Encrypt=False;";
+        var connectionString = System.Configuration.ConfigurationManager.ConnectionStrings["DORREZA"].ConnectionString;
         var repository = new EndRouteNotificationRecipientsRepository(connectionString);
         repository.SyncEndRouteNotificationRecipientsAsync(project, LogEndRouteSql).GetAwaiter().GetResult();
     }

@@ -140,6 +140,10 @@ DELETE FROM dbo.Modules WHERE IMEI = @Imei;", cn);
         var id = await _firmware.AddFirmwareVersionAsync(Code, "1.0", "fw.bin", "sos", " https://ota.example.com/fw.bin ", true, null);
         var version = Assert.Single(await _firmware.GetActiveFirmwareVersionsAsync(), f => f.Id == id);
         Assert.Equal(("SOS", "https://ota.example.com/fw.bin"), (version.FirmwareVariant, version.BinUrl));
+        // The newest version leads its group: 1.10 before 1.9, though the column is text.
+        foreach (var number in new[] { "1.9", "1.10" })
+            await _firmware.AddFirmwareVersionAsync(Code, number, "fw.bin", "sos", "https://ota.example.com/" + number + ".bin", false, null);
+        Assert.Equal(["1.10", "1.9", "1.0"], (await _firmware.GetActiveFirmwareVersionsAsync()).Where(f => f.FirmwareCode == Code).Select(f => f.Version));
 
         var assignment = await _firmware.AssignFirmwareToModuleAsync(" " + _imei + " ", id);
         Assert.Equal(assignment, Assert.Single(await _firmware.GetPendingAssignmentsByImeiAsync(_imei)).Id);

@@ -104,19 +104,26 @@ public class AlertsTests : TestFolder
                 FillNextForm("Destinataire", [name, phone], dialog => dialog.DialogResult = DialogResult.OK);
                 Click(screen, "Ajouter");
             }
+            // An Italian mobile typed without its code starts with 34, the Spanish code: Italy stays chosen.
+            FillNextForm("Destinataire", ["Guide", "347 123 4567"], dialog =>
+            {
+                All(dialog).OfType<ComboBox>().Single().SelectedItem = All(dialog).OfType<ComboBox>().Single().Items.Cast<object>().Single(c => c.ToString()!.Contains("+39"));
+                dialog.DialogResult = DialogResult.OK;
+            });
+            Click(screen, "Ajouter");
 
             shell.SaveProjectAsync().GetAwaiter().GetResult();
 
             // Edit and delete act on the recipients the save rebuilt, not on stale copies.
             Click(screen, "Supprimer");
-            Assert.Equal(["Club"], project.EndRouteNotification.Recipients.Select(r => r.Name));
+            Assert.Equal(["Club", "Guide"], project.EndRouteNotification.Recipients.Select(r => r.Name));
         });
 
-        Assert.Equal(["Base nautique|+33611223344|SMS|1", "Club|+33755667788|SMS|2"], ActiveRecipients(project.ProjectId));
+        Assert.Equal(["Base nautique|+33611223344|SMS|1", "Club|+33755667788|SMS|2", "Guide|+393471234567|SMS|3"], ActiveRecipients(project.ProjectId));
         var config = Rows("SELECT ProjectJson, TrackJson FROM dbo.ProjectRuntimeConfig WHERE ProjectId = @Id", project.ProjectId, "ProjectJson", "TrackJson").Single().Split('|');
         var endRoute = JsonDocument.Parse(config[0]).RootElement.GetProperty("endRouteNotification");
         Assert.True(endRoute.GetProperty("enabled").GetBoolean());
-        Assert.Equal(2, endRoute.GetProperty("recipients").GetArrayLength());
+        Assert.Equal(3, endRoute.GetProperty("recipients").GetArrayLength());
         Assert.Equal(project.RoutePoints[2].Lat, endRoute.GetProperty("latitude").GetDouble(), 6);
         Assert.Equal([1, 2, 3], JsonDocument.Parse(config[1]).RootElement.EnumerateArray().Select(p => p.GetProperty("order").GetInt32()));
     }

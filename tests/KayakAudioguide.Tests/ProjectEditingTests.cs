@@ -108,9 +108,14 @@ public class ProjectEditingTests : TestFolder
             OpenInLegacyForm(form, project);
             // Without the chime the point's own MP3 starts at once.
             File.Delete(Path.Combine(project.ProjectFolder, "system", "announcement_chime.mp3"));
+            var status = Find<Label>(form, "lblSimStatus");
+            // Walking pace keeps its decimal: 1.4 m/s, not 1.
+            Find<ComboBox>(form, "CBBsimSpeedMps").SelectedIndex = 1;
+            Find<Button>(form, "btnSimStart").PerformClick();
+            Assert.Equal($"Simulation: ON ({1.4:0.0} m/s)", status.Text);
+
             Find<ComboBox>(form, "CBBsimSpeedMps").SelectedIndex = 5;
             Find<NumericUpDown>(form, "numSimSpeedX").Value = 100;
-            var status = Find<Label>(form, "lblSimStatus");
             var positions = new List<string>();
             bool? playingAtPoint = null;
             status.TextChanged += (_, _) =>
@@ -134,6 +139,9 @@ public class ProjectEditingTests : TestFolder
     public void Map_points_step_lists_the_points_of_the_open_project_and_saves_one_added_from_its_fields()
     {
         var project = CreateProjectWithRoute("Carte");
+        var other = CreateProjectWithRoute("Autre");
+        other.Rules.Add(new RuleModel { Id = "R002", Name = "Ecluse", Lat = 45.003, Lon = 5.0, RadiusM = 30, Mp3 = ["0001.mp3"] });
+        ProjectStore.Save(other);
         OnUiThread(() => new MainShellForm(), shell =>
         {
             shell.Session.SetCurrentProject(project);
@@ -149,11 +157,18 @@ public class ProjectEditingTests : TestFolder
             Find<Button>(screen, "_btnAddPoint").PerformClick();
 
             Assert.Equal(2, Find<ListBox>(screen, "_lstRules").Items.Count);
+
+            // A point selected in this project is not applied to the same id in the next one.
+            Find<ListBox>(screen, "_lstRules").SelectedIndex = 1;
+            shell.Session.SetCurrentProject(other);
+            Find<CheckedListBox>(screen, "_clbMp3").SetItemChecked(0, true);
+            Find<Button>(screen, "_btnApplyEdit").PerformClick();
         });
 
         var saved = ProjectStore.Load(project.ProjectFolder).Rules.Last();
         Assert.Equal(("R002", "Moulin", 45.004, 5.001), (saved.Id, saved.Name, saved.Lat, saved.Lon));
         Assert.Equal(["0001.mp3"], saved.Mp3);
+        Assert.Equal("Ecluse", ProjectStore.Load(other.ProjectFolder).Rules.Last().Name);
     }
 
     [Fact]
@@ -200,7 +215,12 @@ public class ProjectEditingTests : TestFolder
         var manifest = await service.ReadManifestAsync(agn);
 
         using (var zip = ZipFile.OpenRead(agn))
+        {
             Assert.NotNull(zip.GetEntry("cover.jpg"));
+            // project.json names the cover the archive holds.
+            using var json = System.Text.Json.JsonDocument.Parse(zip.GetEntry("project.json")!.Open());
+            Assert.Equal("cover.jpg", json.RootElement.GetProperty("coverImage").GetString());
+        }
         Assert.Equal(new Size(40, 30), cover!.Size);
         Assert.Equal(("AGN", 2, project.ProjectId, "PROJ13 Couverture", "Equipe P13"),
             (manifest!.Format, manifest.FormatVersion, manifest.ProjectId, manifest.ProjectName, manifest.Author));

@@ -67,6 +67,24 @@ public class ProjectPackageTests : TestFolder
     }
 
     [Fact]
+    public async Task Agn_export_to_a_bare_file_name_writes_it_in_the_current_folder()
+    {
+        var project = CreateProjectWithContent();
+        var current = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = Root;
+        try
+        {
+            await new AgnPackageService().CreateAgnAsync(project.ProjectFolder, "lac");
+        }
+        finally
+        {
+            Environment.CurrentDirectory = current;
+        }
+
+        Assert.True(File.Exists(Path.Combine(Root, "lac.agn")));
+    }
+
+    [Fact]
     public async Task Agn_import_refuses_a_manifest_of_a_newer_version()
     {
         var project = CreateProjectWithContent();

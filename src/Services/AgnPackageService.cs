@@ -50,7 +50,7 @@ public class AgnPackageService
         // Root JSON files come first. Import looks up root names before the data/ copies, so these
         // are the ones read back.
         await WriteJsonEntryAsync(zip, "manifest.json", BuildManifest(context)).ConfigureAwait(false);
-        await WriteJsonEntryAsync(zip, "project.json", BuildPortableProjectPayload(context.Project, ResolveCoverPath(context))).ConfigureAwait(false);
+        await WriteJsonEntryAsync(zip, "project.json", BuildPortableProjectPayload(context.Project, CoverEntryName(ResolveCoverPath(context)))).ConfigureAwait(false);
         await CopyFileEntryAsync(zip, context.ConfigJsonPath, "config.json").ConfigureAwait(false);
         await CopyFileEntryAsync(zip, context.PointsJsonPath, "points.json").ConfigureAwait(false);
 
@@ -283,7 +283,7 @@ public class AgnPackageService
         };
     }
 
-    private static object BuildPortableProjectPayload(ProjectModel project, string? cover)
+    private static object BuildPortableProjectPayload(ProjectModel project, string coverEntry)
         => new
         {
             version = project.Version,
@@ -297,8 +297,8 @@ public class AgnPackageService
             projectVersion = project.ProjectVersion ?? "",
             tenantCode = project.TenantCode ?? "DEFAULT",
             alertProfileCode = ResolveAlertProfileCode(project),
-            // Names the cover entry that AddCoverAsync writes: cover.jpg for a .jpg/.jpeg source.
-            coverImage = cover is not null && (cover.EndsWith(".jpg", StringComparison.OrdinalIgnoreCase) || cover.EndsWith(".jpeg", StringComparison.OrdinalIgnoreCase)) ? "cover.jpg" : "cover.png",
+            // The cover entry that AddCoverAsync writes.
+            coverImage = coverEntry,
             audios = project.Audios.Select(a => new { file = a.File, title = a.Title, sourceText = a.SourceText }).ToList(),
             routePoints = project.RoutePoints.Select(p => new { order = p.Order, lat = p.Lat, lon = p.Lon, alt = p.Alt }).ToList(),
             rules = project.Rules.Select(r => new { id = r.Id, name = r.Name, type = r.Type, lat = r.Lat, lon = r.Lon, radiusM = r.RadiusM, mp3 = r.Mp3 }).ToList(),
@@ -375,13 +375,8 @@ public class AgnPackageService
         var cover = ResolveCoverPath(context);
         if (cover is not null)
         {
-            // A .jpeg source is stored as cover.jpg. Any other extension is named cover.png. Bytes
-            // are copied as-is, not re-encoded.
-            var ext = Path.GetExtension(cover).Equals(".jpg", StringComparison.OrdinalIgnoreCase) ||
-                      Path.GetExtension(cover).Equals(".jpeg", StringComparison.OrdinalIgnoreCase)
-                ? "jpg"
-                : "png";
-            await CopyFileEntryAsync(archive, cover, $"cover.{ext}").ConfigureAwait(false);
+            // Bytes are copied as-is, not re-encoded.
+            await CopyFileEntryAsync(archive, cover, CoverEntryName(cover)).ConfigureAwait(false);
             return;
         }
 
@@ -394,6 +389,17 @@ public class AgnPackageService
         png.Position = 0;
         await png.CopyToAsync(entry).ConfigureAwait(false);
     }
+
+    /// <summary>
+    /// A .jpg or .jpeg source is stored as cover.jpg. Any other extension, and a generated cover
+    /// (no source), is named cover.png.
+    /// </summary>
+    private static string CoverEntryName(string? cover)
+        => cover is not null &&
+           (Path.GetExtension(cover).Equals(".jpg", StringComparison.OrdinalIgnoreCase) ||
+            Path.GetExtension(cover).Equals(".jpeg", StringComparison.OrdinalIgnoreCase))
+            ? "cover.jpg"
+            : "cover.png";
 
     /// <summary>
     /// CoverImagePath may be absolute or relative to the source folder. If it is unusable, the

@@ -73,7 +73,7 @@ namespace KayakAudioguide
 
         private void btnPreviewTts_Click(object sender, EventArgs e)
         {
-            PreviewTtsAsync();
+            PreviewTts();
         }
 
         private void btnStopTts_Click(object sender, EventArgs e)
@@ -203,21 +203,18 @@ namespace KayakAudioguide
         
         private void CBBsimSpeedMps_SelectedIndexChanged(object sender, EventArgs e)
         {
-            GetSimulationSpeedMps();
-
-            GetSpeedMps();
             UpdateRouteEta();
         }
         
         private double GetSimulationSpeedMps()
         {
             if (CBBsimSpeedMps.SelectedItem == null)
-                return Convert.ToDouble(decimal.Parse("1.4", CultureInfo.InvariantCulture) * decimal.Parse(numSimSpeedX.Value.ToString()));
+                return Convert.ToDouble(1.4m * numSimSpeedX.Value);
 
             string text = CBBsimSpeedMps.SelectedItem.ToString() ?? "";
             int idx = text.IndexOf('=');
             if (idx < 0)
-                return Convert.ToDouble(decimal.Parse("1.4", CultureInfo.InvariantCulture) * decimal.Parse(numSimSpeedX.Value.ToString()));
+                return Convert.ToDouble(1.4m * numSimSpeedX.Value);
 
             string raw = text.Substring(idx + 1)
                               .Replace("m/s", "")
@@ -225,9 +222,9 @@ namespace KayakAudioguide
                               .Trim();
 
             if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out double v) && v > 0.1)
-                return Convert.ToDouble(decimal.Parse(v.ToString()) * decimal.Parse(numSimSpeedX.Value.ToString()));
+                return Convert.ToDouble((decimal)v * numSimSpeedX.Value);
 
-            return Convert.ToDouble(decimal.Parse("1.4", CultureInfo.InvariantCulture) * decimal.Parse(numSimSpeedX.Value.ToString()));
+            return Convert.ToDouble(1.4m * numSimSpeedX.Value);
         }
 
         private double GetSpeedMps()
@@ -345,8 +342,7 @@ namespace KayakAudioguide
 
             // distance à parcourir pendant ce tick
             double dt = _simTimer!.Interval / 1000.0;
-            // At 1.4 m/s and 250 ms this is 0.35 m per tick. At the rounded speed of 1 m/s it is
-            // 0.25 m.
+            // At 1.4 m/s and 250 ms this is 0.35 m per tick.
             double moveMeters = _simSpeedMps * dt;
 
             // avancement dans le segment
@@ -447,7 +443,7 @@ namespace KayakAudioguide
                 }
 
                 // bip global
-                var chimePath = Path.Combine(Mp3Manager.GetSystemMp3Folder(_project), "announcement_chime.mp3");
+                var chimePath = Path.Combine(Mp3Manager.GetSystemMp3Folder(_project), SystemSounds.Announcement);
                 bool hasChime = File.Exists(chimePath);
 
                 try
@@ -665,9 +661,7 @@ namespace KayakAudioguide
 
                     uploader.Open();
 
-                    bool ok = uploader.Hello();
-
-                    if (ok)
+                    if (uploader.Hello())
                     {
                         log?.Invoke($"Module détecté sur {portName}");
                         // Ownership passes to the caller, which must dispose it.

@@ -480,7 +480,7 @@ namespace KayakAudioguide
             btnGenerateTts.Enabled = !_isPreviewPlaying && _project != null;
         }
 
-        private void PreviewTtsAsync()
+        private void PreviewTts()
         {
             if (_project is null)
                 return;
@@ -704,7 +704,7 @@ namespace KayakAudioguide
                 lat = r.Lat,
                 lon = r.Lon,
                 radiusM = r.RadiusM,
-                status = GetRuleStatus(r)   // ✅
+                status = GetRuleStatus(r)
             };
 
             var json = System.Text.Json.JsonSerializer.Serialize(dyn, JsonOptions.Pretty);

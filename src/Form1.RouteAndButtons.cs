@@ -179,7 +179,7 @@ namespace KayakAudioguide
 
             // This default is kept only if no distance compares below MaxValue, such as when every
             // distance is NaN.
-            int bestInsertAfterIndex = pts.Count; // par défaut à la fin
+            int bestInsertIndex = pts.Count; // par défaut à la fin
             double bestDistance = double.MaxValue;
 
             // On teste chaque segment [i -> i+1]
@@ -204,17 +204,17 @@ namespace KayakAudioguide
                     // alors on veut insérer à l'index "i+1"
                     // car dans la liste finale ça donnera :
                     // p0, p1, newPoint, p2, p3...
-                    bestInsertAfterIndex = i + 1;
+                    bestInsertIndex = i + 1;
 
                     // Sur le dernier segment, un clic au-delà du dernier point (projection après p2)
                     // prolonge le parcours : le point est ajouté à la fin.
                     double k = Math.Cos(p2.Lat * Math.PI / 180.0);
                     if (i == pts.Count - 2 && (lon - p2.Lon) * (p2.Lon - p1.Lon) * k * k + (lat - p2.Lat) * (p2.Lat - p1.Lat) > 0)
-                        bestInsertAfterIndex = pts.Count;
+                        bestInsertIndex = pts.Count;
                 }
             }
 
-            return bestInsertAfterIndex;
+            return bestInsertIndex;
         }
 
         private double DistancePointToSegmentMeters(
@@ -618,8 +618,7 @@ namespace KayakAudioguide
 
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
 
-            string selected = dlg.SelectedPath.Trim();
-            txtProjectFolder.Text = selected;
+            txtProjectFolder.Text = dlg.SelectedPath.Trim();
         }
         private void btnCreateProject_Click(object sender, EventArgs e) => CreateProject();
         private void btnOpenProject_Click(object sender, EventArgs e) => OpenProject();

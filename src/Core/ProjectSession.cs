@@ -48,10 +48,10 @@ namespace KayakAudioguide.Core
                 string methodFullName = handler.Method.DeclaringType?.FullName + "." + handler.Method.Name;
                 // Subscribers whose Control target is disposed are unsubscribed instead of
                 // invoked.
-                if (handler.Target is Control uiHandler && uiHandler.IsDisposed)
+                if (handler.Target is Control targetControl && targetControl.IsDisposed)
                 {
                     MapStyleChanged -= handler;
-                    Logger.Info($"[PROJECT SESSION] Removed disposed MapStyleChanged subscriber target={targetType} method={methodFullName} hash={uiHandler.GetHashCode()}");
+                    Logger.Info($"[PROJECT SESSION] Removed disposed MapStyleChanged subscriber target={targetType} method={methodFullName} hash={targetControl.GetHashCode()}");
                     continue;
                 }
 
@@ -79,10 +79,10 @@ namespace KayakAudioguide.Core
             {
                 string targetType = handler.Target?.GetType().FullName ?? "(static)";
                 string methodFullName = handler.Method.DeclaringType?.FullName + "." + handler.Method.Name;
-                if (handler.Target is Control uiHandler && uiHandler.IsDisposed)
+                if (handler.Target is Control targetControl && targetControl.IsDisposed)
                 {
                     CurrentProjectChanged -= handler;
-                    Logger.Info($"[PROJECT SESSION] Removed disposed CurrentProjectChanged subscriber target={targetType} method={methodFullName} hash={uiHandler.GetHashCode()}");
+                    Logger.Info($"[PROJECT SESSION] Removed disposed CurrentProjectChanged subscriber target={targetType} method={methodFullName} hash={targetControl.GetHashCode()}");
                     continue;
                 }
 

@@ -15,8 +15,8 @@ public static class SystemSounds
     public const string SosStart = "sos_connect.mp3";
     public const string SosSent = "sos_ok.mp3";
 
-    public const string Sosindisponible = "sos_unavailable.mp3";
-    public const string Sosdisponible = "sos_available.mp3";
+    public const string SosIndisponible = "sos_unavailable.mp3";
+    public const string SosDisponible = "sos_available.mp3";
     public const string Battery100 = "battery_100.mp3";
     public const string Battery90 = "battery_90.mp3";
     public const string Battery80 = "battery_80.mp3";
@@ -28,7 +28,7 @@ public static class SystemSounds
     public const string Battery20 = "battery_20.mp3";
     public const string Battery10 = "battery_10.mp3";
     public const string Battery5 = "battery_5.mp3";
-    public const string Sosko = "sos_ko.mp3";
+    public const string SosKo = "sos_ko.mp3";
 
     /// <summary>
     /// Pairs each file name with its display label. Only names also in
@@ -47,8 +47,8 @@ public static class SystemSounds
         (PowerOff, "SYSTEM - Mise en veille"),
         (SosStart, "SYSTEM - SOS déclenché"),
         (SosSent, "SYSTEM - SOS transmis"),
-        (Sosindisponible, "SYSTEM - SOS indisponible"),
-        (Sosdisponible, "SYSTEM - SOS disponible"),
+        (SosIndisponible, "SYSTEM - SOS indisponible"),
+        (SosDisponible, "SYSTEM - SOS disponible"),
         (Battery100, "SYSTEM - Batterie à 100%"),
         (Battery90, "SYSTEM - Batterie à 90%"),
         (Battery80, "SYSTEM - Batterie à 80%"),
@@ -60,6 +60,6 @@ public static class SystemSounds
         (Battery20, "SYSTEM - Batterie à 20%"),
         (Battery10, "SYSTEM - Batterie à 10%"),
         (Battery5, "SYSTEM - Batterie à 5%"),
-        (Sosko, "SYSTEM - SOS KO")
+        (SosKo, "SYSTEM - SOS KO")
     };
 }

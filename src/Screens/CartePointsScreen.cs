@@ -851,10 +851,10 @@ namespace KayakAudioguide.Screens
         }
         private void LoadRouteFromCurrentProject()
         {
-            var p = CurrentProject;
+            var project = CurrentProject;
             // The route is kept sorted by Order, because the map and the snapping read it as a
             // path.
-            _currentProjectRoutePoints = (p?.RoutePoints ?? Enumerable.Empty<RoutePointModel>())
+            _currentProjectRoutePoints = (project?.RoutePoints ?? Enumerable.Empty<RoutePointModel>())
                 .OrderBy(p => p.Order)
                 .ToList();
         }

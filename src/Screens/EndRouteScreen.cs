@@ -320,8 +320,8 @@ public sealed partial class EndRouteScreen : UserControl, IWizardScreen, IProjec
 
             // Removed before being added so that repeated initialisation never attaches the
             // handler twice.
-            webViewMap.CoreWebView2.WebMessageReceived -= WebMessage;
-            webViewMap.CoreWebView2.WebMessageReceived += WebMessage;
+            webViewMap.CoreWebView2.WebMessageReceived -= WebViewMap_WebMessageReceived;
+            webViewMap.CoreWebView2.WebMessageReceived += WebViewMap_WebMessageReceived;
             if (_navigationCompletedHandler is not null)
                 webViewMap.CoreWebView2.NavigationCompleted -= _navigationCompletedHandler;
             _navigationCompletedHandler = WebViewMap_NavigationCompleted;
@@ -545,7 +545,7 @@ public sealed partial class EndRouteScreen : UserControl, IWizardScreen, IProjec
     /// The handled types are map_ready, marker_moved (lat and lon both required, written to the
     /// project) and map_style_changed.
     /// </summary>
-    private void WebMessage(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs e)
+    private void WebViewMap_WebMessageReceived(object? sender, Microsoft.Web.WebView2.Core.CoreWebView2WebMessageReceivedEventArgs e)
     {
         if (_disposed || IsDisposed || !IsHandleCreated)
             return;
@@ -830,8 +830,7 @@ public sealed partial class EndRouteScreen : UserControl, IWizardScreen, IProjec
 
     private static List<object> BuildRoutePayload(ProjectModel? project)
     {
-        var rows = project?.RoutePoints;
-        return (rows ?? Enumerable.Empty<RoutePointModel>())
+        return (project?.RoutePoints ?? Enumerable.Empty<RoutePointModel>())
             .OrderBy(p => p.Order)
             .Select(p => (object)new
             {
@@ -1092,7 +1091,7 @@ public sealed partial class EndRouteScreen : UserControl, IWizardScreen, IProjec
         webViewMap.Resize -= _webViewResizeHandler;
         if (webViewMap.CoreWebView2 is not null)
         {
-            webViewMap.CoreWebView2.WebMessageReceived -= WebMessage;
+            webViewMap.CoreWebView2.WebMessageReceived -= WebViewMap_WebMessageReceived;
             if (_navigationCompletedHandler is not null)
                 webViewMap.CoreWebView2.NavigationCompleted -= _navigationCompletedHandler;
         }

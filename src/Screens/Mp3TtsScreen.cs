@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using System.Speech.Synthesis;            // +++ TTS offline
+using System.Speech.Synthesis;
 using KayakAudioguide.Core;
 using KayakAudioguide.Models;
 using KayakAudioguide.Services;
@@ -97,8 +97,7 @@ namespace KayakAudioguide.Screens
         {
             _lstMp3.Items.Clear();
 
-            var ordered = project.Audios.OrderBy(x => x.File).ToList();
-            foreach (var a in ordered)
+            foreach (var a in project.Audios.OrderBy(x => x.File))
             {
                 // The em dash separator is what the delete, play and boost handlers split on to
                 // get the file name back.

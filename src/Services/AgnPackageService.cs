@@ -439,12 +439,13 @@ public class AgnPackageService
     {
         var bmp = new Bitmap(1200, 800);
         using var g = Graphics.FromImage(bmp);
-        using var brush = new LinearGradientBrushCompat(
+        using var brush = new System.Drawing.Drawing2D.LinearGradientBrush(
             new Rectangle(0, 0, 1200, 800),
             Color.FromArgb(22, 84, 118),
-            Color.FromArgb(234, 196, 76));
+            Color.FromArgb(234, 196, 76),
+            35f);
 
-        g.FillRectangle(brush.Brush, 0, 0, 1200, 800);
+        g.FillRectangle(brush, 0, 0, 1200, 800);
         using var fontTitle = new Font("Segoe UI", 56, FontStyle.Bold);
         using var fontSub = new Font("Segoe UI", 26, FontStyle.Regular);
         using var shadow = new SolidBrush(Color.FromArgb(80, 0, 0, 0));
@@ -554,9 +555,8 @@ public class AgnPackageService
                 var manifestVersion = ResolveManifestVersion(manifest);
                 if (!string.Equals(manifest.Format, "AGN", StringComparison.OrdinalIgnoreCase))
                     report.AddError("Format AGN non reconnu dans manifest.json.");
-                // This limit must stay in step with SupportedManifestVersion. A missing or zero
-                // version resolves to 0 and is accepted.
-                if (manifestVersion > 2)
+                // A missing or zero version resolves to 0 and is accepted.
+                if (manifestVersion > SupportedManifestVersion)
                     report.AddError($"Version AGN non supportee: {manifestVersion}.");
             }
         }
@@ -876,7 +876,6 @@ public class AgnPackageService
             : Directory.GetFiles(mp3Folder, "*.mp3", SearchOption.TopDirectoryOnly)
                 .Select(Path.GetFileName)
                 .Where(f => !string.IsNullOrWhiteSpace(f))
-                .Select(f => f!)
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         foreach (var file in references.OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
@@ -1089,19 +1088,4 @@ public class AgnPackageService
         string? Mp3Folder,
         string? SystemFolder,
         ProjectModel Project);
-
-    /// <summary>
-    /// Wraps the gradient brush so it can be disposed by a using declaration, with a fixed 35°
-    /// angle.
-    /// </summary>
-    private sealed class LinearGradientBrushCompat : IDisposable
-    {
-        public System.Drawing.Drawing2D.LinearGradientBrush Brush { get; }
-        public LinearGradientBrushCompat(Rectangle rectangle, Color color1, Color color2)
-        {
-            Brush = new System.Drawing.Drawing2D.LinearGradientBrush(rectangle, color1, color2, 35f);
-        }
-
-        public void Dispose() => Brush.Dispose();
-    }
 }

@@ -44,8 +44,7 @@ namespace KayakAudioguide.Services
             sb.AppendLine($"Rules null={project.Rules == null}, count={project.Rules?.Count ?? -1}");
             sb.AppendLine($"AudioFiles null={project.Audios == null}, count={project.Audios?.Count ?? -1}");
 
-            var config = project.Config;
-            sb.AppendLine($"Config null={config == null}");
+            sb.AppendLine($"Config null={project.Config == null}");
 
             var endRoute = project.EndRouteNotification;
             sb.AppendLine($"EndRoute null={endRoute == null}");
@@ -58,8 +57,7 @@ namespace KayakAudioguide.Services
                 sb.AppendLine($"EndRoute.Recipients null={endRoute.Recipients == null}, count={endRoute.Recipients?.Count ?? -1}");
             }
 
-            var zone = project.ZoneSecurity;
-            sb.AppendLine($"ZoneSecurity null={zone == null}");
+            sb.AppendLine($"ZoneSecurity null={project.ZoneSecurity == null}");
 
             return sb.ToString();
         }

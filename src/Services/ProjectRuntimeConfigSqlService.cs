@@ -35,8 +35,7 @@ public sealed class ProjectRuntimeConfigSqlService
             project.ZoneSecurity.AlertProfileCode = "DEFAULT";
         }
 
-        var projectPayload = ExportPayloadFactory.BuildProjectPayload(project);
-        var projectJson = JsonSerializer.Serialize(projectPayload, JsonOptions.Pretty);
+        var projectJson = JsonSerializer.Serialize(ExportPayloadFactory.BuildProjectPayload(project), JsonOptions.Pretty);
         var trackJson = JsonSerializer.Serialize(BuildTrackPayload(project), JsonOptions.Pretty);
 
         await using var cn = new SqlConnection(_connectionString);
@@ -94,8 +93,7 @@ public sealed class ProjectRuntimeConfigSqlService
         }
         catch (Exception ex)
         {
-            var message = $"[RUNTIME SQL] Warning: synchronisation ProjectRuntimeConfig impossible pour {project.ProjectId}. {ex.Message}";
-            log?.Invoke(message);
+            log?.Invoke($"[RUNTIME SQL] Warning: synchronisation ProjectRuntimeConfig impossible pour {project.ProjectId}. {ex.Message}");
         }
     }
 }

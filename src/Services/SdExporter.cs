@@ -85,7 +85,7 @@ public static class SdExporter
         }
 
         // --- Rules object ---
-        var rulesObj = new
+        var pointsPayload = new
         {
             version = 1,
             rules = project.Rules.Select(r => new
@@ -101,16 +101,15 @@ public static class SdExporter
         };
 
         // --- JSON files ---
-        string rulesJson = Path.Combine(sdDataFolder, "points.json");
-        File.WriteAllText(rulesJson, JsonSerializer.Serialize(rulesObj, JsonOptions.Pretty));
+        string pointsJsonPath = Path.Combine(sdDataFolder, "points.json");
+        File.WriteAllText(pointsJsonPath, JsonSerializer.Serialize(pointsPayload, JsonOptions.Pretty));
 
-        string cfgJson = Path.Combine(sdDataFolder, "config.json");
-        File.WriteAllText(cfgJson, JsonSerializer.Serialize(project.Config, JsonOptions.Pretty));
+        string configJsonPath = Path.Combine(sdDataFolder, "config.json");
+        File.WriteAllText(configJsonPath, JsonSerializer.Serialize(project.Config, JsonOptions.Pretty));
 
         // --- project.json ---
-        string sdProjectJson = Path.Combine(sdDataFolder, "project.json");
-        var projectPayload = ExportPayloadFactory.BuildProjectPayload(project);
-        File.WriteAllText(sdProjectJson, JsonSerializer.Serialize(projectPayload, JsonOptions.Pretty));
+        string projectJsonPath = Path.Combine(sdDataFolder, "project.json");
+        File.WriteAllText(projectJsonPath, JsonSerializer.Serialize(ExportPayloadFactory.BuildProjectPayload(project), JsonOptions.Pretty));
 
         ProjectStore.SyncRuntimeConfig(project);
     }

@@ -52,8 +52,7 @@ public static class WebView2MapAssetService
             return true;
 
         var detail =
-            "Fichiers carte manquants dans l'installation.\r\n\r\n" +
-            "Les fichiers nécessaires à l'affichage des cartes ne sont pas présents dans le dossier installé.\r\n\r\n" +
+            MissingMapFilesText + "\r\n\r\n" +
             "Fichier attendu :\r\n" + assetPath;
 
         if (!string.IsNullOrWhiteSpace(context))

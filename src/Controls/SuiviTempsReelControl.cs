@@ -130,7 +130,7 @@ namespace KayakAudioguide.Controls
 
             _modulesGrid.RowPrePaint += (_, e) =>
             {
-                var status = (_modulesGrid.Rows[e.RowIndex].Tag as ModuleLiveStatusModel) is { } m ? Status(m) : null;
+                var status = _modulesGrid.Rows[e.RowIndex].Tag is ModuleLiveStatusModel m ? Status(m) : null;
                 _modulesGrid.Rows[e.RowIndex].DefaultCellStyle.BackColor =
                     status == "sos" ? Color.FromArgb(254, 202, 202) : status == "ack" ? Color.FromArgb(254, 243, 199) : Color.White;
             };

@@ -675,7 +675,7 @@ public sealed class AdminDashboardForm : Form
             service.Generate(module, dialog.FileName);
             _ = AddAdminEventAsync(
                 "CERTIFICATE_GENERATED",
-                "INFO",
+                SystemEventsRepository.SeverityInfo,
                 "Certificat d'identification genere",
                 "Fichier : " + dialog.FileName,
                 module.Imei);
@@ -724,7 +724,7 @@ public sealed class AdminDashboardForm : Form
             service.GenerateWorkshopChecklist(module, dialog.FileName);
             _ = AddAdminEventAsync(
                 "WORKSHOP_CHECKLIST_GENERATED",
-                "INFO",
+                SystemEventsRepository.SeverityInfo,
                 "Fiche de controle atelier generee",
                 "Fichier : " + dialog.FileName,
                 module.Imei);
@@ -834,7 +834,7 @@ public sealed class AdminDashboardForm : Form
         await _firmwareRepository.ResetAssignmentToPendingAsync(latest.Id);
         await AddAdminEventAsync(
             "OTA_REQUESTED",
-            "INFO",
+            SystemEventsRepository.SeverityInfo,
             "Demande OTA relancee",
             $"AssignmentId={latest.Id}; Firmware={latest.FirmwareCode} {latest.Version} {latest.FirmwareVariant}",
             module.Imei);
@@ -861,7 +861,7 @@ public sealed class AdminDashboardForm : Form
         await _modulesRepository.SetModuleActiveAsync(module.Imei, false);
         await AddAdminEventAsync(
             "MODULE_DISABLED",
-            "WARNING",
+            SystemEventsRepository.SeverityWarning,
             "Module desactive",
             "Module : " + module.DisplayName,
             module.Imei);
@@ -957,8 +957,8 @@ public sealed class AdminDashboardForm : Form
         e.CellStyle = style;
         style.BackColor = item.Severity switch
         {
-            "ERROR" => Color.FromArgb(254, 226, 226),
-            "WARNING" => Color.FromArgb(255, 237, 213),
+            SystemEventsRepository.SeverityError => Color.FromArgb(254, 226, 226),
+            SystemEventsRepository.SeverityWarning => Color.FromArgb(255, 237, 213),
             _ => Color.FromArgb(219, 234, 254)
         };
 

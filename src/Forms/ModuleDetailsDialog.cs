@@ -151,7 +151,7 @@ public sealed class ModuleDetailsDialog : Form
     private async Task ApplyStateAsync()
     {
         var newState = _cmbChangeState.SelectedItem as string;
-        if (string.IsNullOrWhiteSpace(newState) || newState is null)
+        if (string.IsNullOrWhiteSpace(newState))
         {
             return;
         }

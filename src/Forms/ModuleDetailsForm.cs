@@ -90,15 +90,15 @@ namespace KayakAudioguide.Forms
             close.Click += (_, _) => Close();
             var locate = new Button { Text = "Localiser sur carte", AutoSize = true };
             locate.Click += (_, _) => LocateOnMap();
-            var refresh = new Button { Text = "Historique OTA", AutoSize = true };
-            refresh.Click += async (_, _) => await RunAsync(LoadOtaHistoryAsync);
+            var history = new Button { Text = "Historique OTA", AutoSize = true };
+            history.Click += async (_, _) => await RunAsync(LoadOtaHistoryAsync);
             var rename = new Button { Text = "Renommer module", AutoSize = true };
             rename.Click += async (_, _) => await RunAsync(RenameModuleAsync);
             // With RightToLeft flow, the first button added sits furthest right, so the order on
             // screen from the right is close, locate, history, rename.
             actions.Controls.Add(close);
             actions.Controls.Add(locate);
-            actions.Controls.Add(refresh);
+            actions.Controls.Add(history);
             actions.Controls.Add(rename);
             root.Controls.Add(actions, 0, 3);
 

@@ -237,7 +237,7 @@ internal sealed class ModuleSavForm : Form
 
                 ticket = await _savRepository.CreateTicketAsync(_module.Imei, _module.NumeroSerie, _txtMotif.Text, _txtDescription.Text, _txtTechnicien.Text);
                 HasChanges = true;
-                await AddEventSafeAsync("SAV_CREATED", "WARNING", "Ticket SAV ouvert", ticket);
+                await AddEventSafeAsync("SAV_CREATED", SystemEventsRepository.SeverityWarning, "Ticket SAV ouvert", ticket);
                 await SetReturnStateAsync(ticket);
             }
             else
@@ -254,11 +254,11 @@ internal sealed class ModuleSavForm : Form
                 HasChanges = true;
                 if (IsClosed(ticket) && !wasClosed)
                 {
-                    await AddEventSafeAsync("SAV_CLOSED", "INFO", "Ticket SAV cloture", ticket);
+                    await AddEventSafeAsync("SAV_CLOSED", SystemEventsRepository.SeverityInfo, "Ticket SAV cloture", ticket);
                 }
                 else
                 {
-                    await AddEventSafeAsync("SAV_UPDATED", "INFO", "Ticket SAV mis a jour", ticket);
+                    await AddEventSafeAsync("SAV_UPDATED", SystemEventsRepository.SeverityInfo, "Ticket SAV mis a jour", ticket);
                 }
             }
 
@@ -287,7 +287,7 @@ internal sealed class ModuleSavForm : Form
             _btnClose.Enabled = false;
             var ticket = await _savRepository.CloseTicketAsync(_editingId.Value, _txtDiagnostic.Text, _txtAction.Text, _txtTechnicien.Text);
             HasChanges = true;
-            await AddEventSafeAsync("SAV_CLOSED", "INFO", "Ticket SAV cloture", ticket);
+            await AddEventSafeAsync("SAV_CLOSED", SystemEventsRepository.SeverityInfo, "Ticket SAV cloture", ticket);
             await LoadTicketsAsync(ticket.Id);
         }
         catch (Exception ex)
@@ -321,7 +321,7 @@ internal sealed class ModuleSavForm : Form
 
         try
         {
-            await _systemEventsRepository.AddEventAsync("PRODUCTION_STATE_CHANGED", "INFO", "Etat production modifie", $"{oldState} -> {ModuleStates.RetourSav}; Commentaire : Ticket SAV #{ticket.Id}", _module.Imei, null, Environment.UserName);
+            await _systemEventsRepository.AddEventAsync("PRODUCTION_STATE_CHANGED", SystemEventsRepository.SeverityInfo, "Etat production modifie", $"{oldState} -> {ModuleStates.RetourSav}; Commentaire : Ticket SAV #{ticket.Id}", _module.Imei, null, Environment.UserName);
         }
         catch
         {

@@ -170,7 +170,7 @@ internal sealed class OtaFirmwareMonitorForm : Form
             panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 34));
         }
         panel.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
-        var rows = new[]
+        var rows = new (string Label, string Value)[]
         {
             ("URL publique OTA", string.IsNullOrWhiteSpace(server.OtaPublicBaseUrl) ? "(non configuree : cle OtaPublicBaseUrl de App.config)" : server.OtaPublicBaseUrl),
             ("Depot firmware", server.RepositoryPath),
@@ -180,8 +180,8 @@ internal sealed class OtaFirmwareMonitorForm : Form
         };
         for (var i = 0; i < rows.Length; i++)
         {
-            panel.Controls.Add(new Label { Text = rows[i].Item1, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, i);
-            panel.Controls.Add(new TextBox { Text = rows[i].Item2, Dock = DockStyle.Fill, ReadOnly = true }, 1, i);
+            panel.Controls.Add(new Label { Text = rows[i].Label, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft }, 0, i);
+            panel.Controls.Add(new TextBox { Text = rows[i].Value, Dock = DockStyle.Fill, ReadOnly = true }, 1, i);
         }
 
         var page = new TabPage("Configuration");

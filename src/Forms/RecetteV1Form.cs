@@ -300,10 +300,9 @@ public sealed class RecetteV1Form : Form
 
     private void UpdateSummary()
     {
-        var snapshot = _items.ToList();
         // Pass count, total, rate and verdict all come from ComputeSummary, so the on-screen
         // numbers match the exported ones.
-        var (reussis, total, taux, valider) = RecetteV1ExportService.ComputeSummary(snapshot);
+        var (reussis, total, taux, valider) = RecetteV1ExportService.ComputeSummary(_items.ToList());
         _lblTests.Text = $"Tests reussis : {reussis} / {total}";
         // The format 0 rounds the rate to a whole percent, e.g. 47.6 shows as "48 %".
         _lblRate.Text = $"Taux reussite : {taux:0} %";
@@ -514,12 +513,12 @@ public sealed class RecetteV1Form : Form
 
             // Only PASS and FAIL get coloured bold text, matched case-insensitively; an empty
             // result keeps the grid's default style.
-            if (string.Equals(item.Resultat, "PASS", StringComparison.OrdinalIgnoreCase))
+            if (item.IsPassed)
             {
                 style.ForeColor = Color.FromArgb(22, 101, 52);
                 style.Font = _boldGridFont ??= new Font(_grid.Font, FontStyle.Bold);
             }
-            else if (string.Equals(item.Resultat, "FAIL", StringComparison.OrdinalIgnoreCase))
+            else if (item.IsFailed)
             {
                 style.ForeColor = Color.FromArgb(185, 28, 28);
                 style.Font = _boldGridFont ??= new Font(_grid.Font, FontStyle.Bold);

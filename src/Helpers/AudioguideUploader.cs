@@ -283,7 +283,7 @@ public sealed class AudioguideUploader : IDisposable
 
         var lines = new List<string>();
         DateTime end = DateTime.Now.AddSeconds(8);
-        bool begin = false;
+        bool listStarted = false;
 
         while (DateTime.Now < end)
         {
@@ -299,10 +299,10 @@ public sealed class AudioguideUploader : IDisposable
 
             if (string.IsNullOrWhiteSpace(r)) continue;
 
-            if (!begin)
+            if (!listStarted)
             {
                 if (r.Equals("BEGIN_LIST", StringComparison.OrdinalIgnoreCase))
-                    begin = true;
+                    listStarted = true;
                 else if (r.StartsWith("ERR|", StringComparison.OrdinalIgnoreCase))
                     throw new InvalidOperationException(r);
 
@@ -543,7 +543,7 @@ public sealed class AudioguideUploader : IDisposable
     /// before anything is sent. Next come MP3s from mp3/, audio/, audio/mp3/ and points.json
     /// references, then everything under audio/system/.
     /// </summary>
-    private List<UploadItem> BuildList(string projectFolder)
+    private List<UploadItem> BuildUploadItems(string projectFolder)
     {
         if (!System.IO.Directory.Exists(projectFolder))
             throw new System.IO.DirectoryNotFoundException(projectFolder);
@@ -712,7 +712,7 @@ public sealed class AudioguideUploader : IDisposable
 
     /// <summary>
     /// This is a lazy iterator, and points.json stays open until enumeration ends. Existence is
-    /// only logged here, and BuildList decides what a missing file means.
+    /// only logged here, and BuildUploadItems decides what a missing file means.
     /// </summary>
     private IEnumerable<string> GetReferencedMp3Files(string pointsPath, string projectFolder)
     {
@@ -804,7 +804,7 @@ public sealed class AudioguideUploader : IDisposable
     /// </summary>
     public void UploadProject(string projectFolder)
     {
-        var items = BuildList(projectFolder);
+        var items = BuildUploadItems(projectFolder);
         if (TotalInit != null)
             TotalInit(items.Count);
 
@@ -833,6 +833,6 @@ public sealed class AudioguideUploader : IDisposable
 
     public List<UploadItem> GetUploadItems(string projectFolder)
     {
-        return BuildList(projectFolder);
+        return BuildUploadItems(projectFolder);
     }
 }

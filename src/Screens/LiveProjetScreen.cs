@@ -18,7 +18,7 @@ namespace KayakAudioguide.Screens
         private TableLayoutPanel tlpContent = null!;
         private TableLayoutPanel tlpFooter = null!;
         private Label lblTitle = null!;
-        private Label lblSelectedModule = null!;
+        private Label lblCurrentProject = null!;
         private Label lblStatus = null!;
         private Panel pnlLiveHost = null!;
         private Button btnOtaFirmwareMonitor = null!;
@@ -71,7 +71,7 @@ namespace KayakAudioguide.Screens
             // on the last project.
             if (project == null)
             {
-                lblSelectedModule.Text = "Projet courant : (aucun)";
+                lblCurrentProject.Text = "Projet courant : (aucun)";
                 lblStatus.Text = "Aucun projet ouvert. Le Live affiche uniquement les modules du projet en cours.";
                 if (_liveControl != null)
                 {
@@ -81,7 +81,7 @@ namespace KayakAudioguide.Screens
                 return;
             }
 
-            lblSelectedModule.Text = $"Projet courant : {project.Name} | ID: {project.ProjectId} | Dossier: {project.ProjectFolder}";
+            lblCurrentProject.Text = $"Projet courant : {project.Name} | ID: {project.ProjectId} | Dossier: {project.ProjectFolder}";
             lblStatus.Text = "Le live affiche uniquement les modules lies au projet ouvert.";
             if (_liveControl != null)
             {
@@ -104,7 +104,7 @@ namespace KayakAudioguide.Screens
             tlpMain = new TableLayoutPanel();
             tlpHeader = new TableLayoutPanel();
             lblTitle = new Label();
-            lblSelectedModule = new Label();
+            lblCurrentProject = new Label();
             btnOtaFirmwareMonitor = new Button();
             tlpContent = new TableLayoutPanel();
             pnlLiveHost = new Panel();
@@ -136,7 +136,7 @@ namespace KayakAudioguide.Screens
             tlpHeader.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
             tlpHeader.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 180F));
             tlpHeader.Controls.Add(lblTitle, 0, 0);
-            tlpHeader.Controls.Add(lblSelectedModule, 0, 1);
+            tlpHeader.Controls.Add(lblCurrentProject, 0, 1);
             tlpHeader.Controls.Add(btnOtaFirmwareMonitor, 1, 0);
             tlpHeader.Dock = DockStyle.Fill;
             tlpHeader.Location = new Point(12, 12);
@@ -157,14 +157,14 @@ namespace KayakAudioguide.Screens
             lblTitle.Text = "Live modules";
             lblTitle.TextAlign = ContentAlignment.MiddleLeft;
 
-            lblSelectedModule.Dock = DockStyle.Fill;
-            lblSelectedModule.Location = new Point(3, 42);
-            lblSelectedModule.Name = "lblSelectedModule";
-            tlpHeader.SetColumnSpan(lblSelectedModule, 2);
-            lblSelectedModule.Size = new Size(1425, 34);
-            lblSelectedModule.TabIndex = 1;
-            lblSelectedModule.Text = "Projet courant : (aucun)";
-            lblSelectedModule.TextAlign = ContentAlignment.MiddleLeft;
+            lblCurrentProject.Dock = DockStyle.Fill;
+            lblCurrentProject.Location = new Point(3, 42);
+            lblCurrentProject.Name = "lblCurrentProject";
+            tlpHeader.SetColumnSpan(lblCurrentProject, 2);
+            lblCurrentProject.Size = new Size(1425, 34);
+            lblCurrentProject.TabIndex = 1;
+            lblCurrentProject.Text = "Projet courant : (aucun)";
+            lblCurrentProject.TextAlign = ContentAlignment.MiddleLeft;
 
             btnOtaFirmwareMonitor.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             btnOtaFirmwareMonitor.AutoSize = true;

@@ -1,3 +1,4 @@
+using KayakAudioguide.Core;
 using KayakAudioguide.Forms;
 using KayakAudioguide.Models;
 using KayakAudioguide.Services;
@@ -189,7 +190,7 @@ public sealed class ParcModulesScreen : UserControl
         _cmbEtatProduction.Items.Clear();
         _cmbEtatProduction.Items.Add(AllStatesLabel);
         // Duplicates differing only in case collapse to the first spelling met.
-        var states = _allModules.Select(x => x.EtatProduction).Where(x => !string.IsNullOrWhiteSpace(x)).Select(x => x).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        var states = _allModules.Select(x => x.EtatProduction).Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         // Known states are listed first, in the order of OrderedStates. Any other state follows
         // alphabetically.
         foreach (var state in KayakAudioguide.Core.ModuleStates.OrderedStates.Where(s => states.Contains(s, StringComparer.OrdinalIgnoreCase)))
@@ -256,23 +257,23 @@ public sealed class ParcModulesScreen : UserControl
         // white row.
         var color = item.EtatProduction switch
         {
-            "DETECTE_USB" => Color.Moccasin,
-            "EN_PRODUCTION" => Color.LightYellow,
-            "PRODUCTION_OK" => Color.PaleGreen,
-            "PRET_EN_STOCK" => Color.LightGreen,
-            "AFFECTE_PROJET" => Color.LightBlue,
-            "EN_SERVICE" => Color.PaleTurquoise,
-            "HORS_LIGNE" => Color.Gainsboro,
-            "RETOUR_SAV" => Color.Plum,
-            "ERREUR_PRODUCTION" => Color.LightCoral,
-            "HS" => Color.DarkRed,
-            "RECYCLE" => Color.DimGray,
+            ModuleStates.DetecteUsb => Color.Moccasin,
+            ModuleStates.EnProduction => Color.LightYellow,
+            ModuleStates.ProductionOk => Color.PaleGreen,
+            ModuleStates.PretEnStock => Color.LightGreen,
+            ModuleStates.AffecteProjet => Color.LightBlue,
+            ModuleStates.EnService => Color.PaleTurquoise,
+            ModuleStates.HorsLigne => Color.Gainsboro,
+            ModuleStates.RetourSav => Color.Plum,
+            ModuleStates.ErreurProduction => Color.LightCoral,
+            ModuleStates.Hs => Color.DarkRed,
+            ModuleStates.Recycle => Color.DimGray,
             _ => Color.White,
         };
 
         grid.Rows[e.RowIndex].DefaultCellStyle.BackColor = color;
         // HS and RECYCLE have dark backgrounds and need white text to stay readable.
-        grid.Rows[e.RowIndex].DefaultCellStyle.ForeColor = item.EtatProduction is "HS" or "RECYCLE"
+        grid.Rows[e.RowIndex].DefaultCellStyle.ForeColor = item.EtatProduction is ModuleStates.Hs or ModuleStates.Recycle
             ? Color.White
             : Color.Black;
     }

@@ -232,13 +232,12 @@ VALUES
         cmd.Parameters.Add("@Imei", SqlDbType.NVarChar, 30).Value = imei.Trim();
         cmd.Parameters.Add("@FirmwareVersionId", SqlDbType.Int).Value = firmwareVersionId;
 
-        var value = await cmd.ExecuteScalarAsync(cancellationToken);
-        var assignmentId = Convert.ToInt32(value);
+        var assignmentId = Convert.ToInt32(await cmd.ExecuteScalarAsync(cancellationToken));
         // Logged only after the insert has returned an Id. An audit failure is swallowed and the
         // Id is still returned.
         await AddOtaEventSafeAsync(
             "OTA_REQUESTED",
-            "INFO",
+            SystemEventsRepository.SeverityInfo,
             "Demande OTA creee",
             $"AssignmentId={assignmentId}; FirmwareVersionId={firmwareVersionId}",
             imei,
@@ -446,8 +445,7 @@ WHERE FirmwareCode = @FirmwareCode
         // "[VARIANT=" plus a normalized variant of at most six characters stays well inside 40.
         cmd.Parameters.Add("@VariantPrefix", SqlDbType.NVarChar, 40).Value = "[VARIANT=" + variant + "]";
 
-        var value = await cmd.ExecuteScalarAsync(cancellationToken);
-        return Convert.ToInt32(value) > 0;
+        return Convert.ToInt32(await cmd.ExecuteScalarAsync(cancellationToken)) > 0;
     }
 
     public async Task UpdateAssignmentStatusAsync(
@@ -531,7 +529,7 @@ WHERE Id = @AssignmentId;", cn);
 
         cmd.Parameters.Add("@AssignmentId", SqlDbType.Int).Value = assignmentId;
         await cmd.ExecuteNonQueryAsync(cancellationToken);
-        await AddOtaStatusEventSafeAsync(assignmentId, "PENDING", null, cancellationToken);
+        await AddOtaStatusEventSafeAsync(assignmentId, OtaAssignmentStatus.Pending, null, cancellationToken);
     }
 
     public async Task MarkAssignmentFailedAsync(
@@ -554,7 +552,7 @@ WHERE Id = @AssignmentId;", cn);
         cmd.Parameters.Add("@AssignmentId", SqlDbType.Int).Value = assignmentId;
         cmd.Parameters.Add("@ErrorMessage", SqlDbType.NVarChar, -1).Value = DbValue(errorMessage);
         await cmd.ExecuteNonQueryAsync(cancellationToken);
-        await AddOtaStatusEventSafeAsync(assignmentId, "FAILED", errorMessage, cancellationToken);
+        await AddOtaStatusEventSafeAsync(assignmentId, OtaAssignmentStatus.Failed, errorMessage, cancellationToken);
     }
 
     public async Task CancelAssignmentAsync(
@@ -686,10 +684,10 @@ WHERE Id = @FirmwareVersionId;", cn);
         // OTA_REQUESTED, the same type used when an assignment is created.
         var eventType = status switch
         {
-            "STARTED" => "OTA_STARTED",
-            "SUCCESS" => "OTA_SUCCESS",
-            "FAILED" => "OTA_FAILED",
-            "PENDING" => "OTA_REQUESTED",
+            OtaAssignmentStatus.Started => "OTA_STARTED",
+            OtaAssignmentStatus.Success => "OTA_SUCCESS",
+            OtaAssignmentStatus.Failed => "OTA_FAILED",
+            OtaAssignmentStatus.Pending => "OTA_REQUESTED",
             _ => null
         };
 
@@ -698,7 +696,7 @@ WHERE Id = @FirmwareVersionId;", cn);
             return;
         }
 
-        var severity = eventType == "OTA_FAILED" ? "ERROR" : "INFO";
+        var severity = eventType == "OTA_FAILED" ? SystemEventsRepository.SeverityError : SystemEventsRepository.SeverityInfo;
         var title = eventType switch
         {
             "OTA_STARTED" => "OTA demarree",

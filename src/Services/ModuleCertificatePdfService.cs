@@ -8,7 +8,6 @@ using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
 using QRCoder;
-using QrGenerator = QRCoder.QRCodeGenerator;
 
 namespace KayakAudioguide.Services;
 
@@ -23,23 +22,23 @@ public sealed class ModuleCertificatePdfService
     /// </summary>
     public string BuildDefaultFileName(ModuleFleetModel module)
     {
-        string nomSerie = SanitizeFilePart(string.IsNullOrWhiteSpace(module.NumeroSerie) ? "SansSerie" : module.NumeroSerie);
+        string numeroSerie = SanitizeFilePart(string.IsNullOrWhiteSpace(module.NumeroSerie) ? "SansSerie" : module.NumeroSerie);
         string imei = SanitizeFilePart(string.IsNullOrWhiteSpace(module.Imei) ? "SansImei" : module.Imei);
-        return $"Certificat_Audioguide_{nomSerie}_{imei}.pdf";
+        return $"Certificat_Audioguide_{numeroSerie}_{imei}.pdf";
     }
 
     public string BuildWorkshopChecklistFileName(ModuleFleetModel module)
     {
-        string nomSerie = SanitizeFilePart(string.IsNullOrWhiteSpace(module.NumeroSerie) ? "SansSerie" : module.NumeroSerie);
+        string numeroSerie = SanitizeFilePart(string.IsNullOrWhiteSpace(module.NumeroSerie) ? "SansSerie" : module.NumeroSerie);
         string imei = SanitizeFilePart(string.IsNullOrWhiteSpace(module.Imei) ? "SansImei" : module.Imei);
-        return $"Fiche_Controle_Atelier_{nomSerie}_{imei}.pdf";
+        return $"Fiche_Controle_Atelier_{numeroSerie}_{imei}.pdf";
     }
 
     public string BuildSavReportFileName(ModuleFleetModel module, ModuleSavTicketModel ticket)
     {
-        string nomSerie = SanitizeFilePart(string.IsNullOrWhiteSpace(module.NumeroSerie) ? "SansSerie" : module.NumeroSerie);
+        string numeroSerie = SanitizeFilePart(string.IsNullOrWhiteSpace(module.NumeroSerie) ? "SansSerie" : module.NumeroSerie);
         string imei = SanitizeFilePart(string.IsNullOrWhiteSpace(module.Imei) ? "SansImei" : module.Imei);
-        return $"Rapport_SAV_{nomSerie}_{imei}_Ticket{ticket.Id}.pdf";
+        return $"Rapport_SAV_{numeroSerie}_{imei}_Ticket{ticket.Id}.pdf";
     }
 
     public void Generate(ModuleFleetModel module, string outputPath)
@@ -474,8 +473,8 @@ public sealed class ModuleCertificatePdfService
             $"NUMERO_SERIE={module.NumeroSerieDisplay}",
             $"NOM_MODULE={module.DisplayName}");
 
-        using var generator = new QrGenerator();
-        using QRCodeData data = generator.CreateQrCode(payload, QrGenerator.ECCLevel.Q);
+        using var generator = new QRCodeGenerator();
+        using QRCodeData data = generator.CreateQrCode(payload, QRCodeGenerator.ECCLevel.Q);
         var matrix = data.ModuleMatrix;
         int modules = matrix.Count;
         // A 4-module white margin is kept on every side so scanners can find the code. For a

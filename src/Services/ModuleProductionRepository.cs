@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Threading;
 using System.Threading.Tasks;
+using KayakAudioguide.Core;
 using KayakAudioguide.Models;
 using Microsoft.Data.SqlClient;
 
@@ -41,7 +42,7 @@ namespace KayakAudioguide.Services
             cmd.Parameters.AddWithValue("@NumeroSerie", DBNull.Value);
             cmd.Parameters.AddWithValue("@TypeFirmware", "CLIENT");
             cmd.Parameters.AddWithValue("@VersionFirmware", module.Firmware);
-            cmd.Parameters.AddWithValue("@EtatProduction", "DETECTE_USB");
+            cmd.Parameters.AddWithValue("@EtatProduction", ModuleStates.DetecteUsb);
             cmd.Parameters.AddWithValue("@ModeleModule", module.Modele);
             cmd.Parameters.AddWithValue("@BatterieMv", module.BatterieMv);
             // With PortName "COM3" the comment reads "Détection automatique depuis COM3".
@@ -184,7 +185,7 @@ SELECT
 FROM dbo.Modules m
 WHERE m.IMEI = @Imei;", cn);
 
-            cmd.Parameters.Add("@EtatProduction", SqlDbType.NVarChar, 50).Value = "PRET_EN_STOCK";
+            cmd.Parameters.Add("@EtatProduction", SqlDbType.NVarChar, 50).Value = ModuleStates.PretEnStock;
             cmd.Parameters.Add("@VersionFirmware", SqlDbType.NVarChar, 50).Value = firmwareVersion;
             cmd.Parameters.Add("@Commentaire", SqlDbType.NVarChar, -1).Value = "Production terminée avec succès depuis " + portName;
 
@@ -256,7 +257,7 @@ FROM dbo.Modules m
 WHERE m.IMEI = @Imei;", cn);
 
             cmd.Parameters.Add("@ProjectId", SqlDbType.NVarChar, 100).Value = normalizedProjectId;
-            cmd.Parameters.Add("@EtatProduction", SqlDbType.NVarChar, 50).Value = "AFFECTE_PROJET";
+            cmd.Parameters.Add("@EtatProduction", SqlDbType.NVarChar, 50).Value = ModuleStates.AffecteProjet;
             cmd.Parameters.Add("@Commentaire", SqlDbType.NVarChar, -1).Value =
                 "Module affecté au projet " + projectLabel + " depuis " + portName;
 
@@ -273,7 +274,7 @@ WHERE m.IMEI = @Imei;", cn);
         /// <summary>
         /// Marque un module en erreur de production, sans afficher "prêt en stock".
         /// </summary>
-        public async Task TrySetModuleProductionErrorAsync(string imei, string firmwareVersion, string errorMessage, CancellationToken cancellationToken = default)
+        public async Task SetModuleProductionErrorAsync(string imei, string firmwareVersion, string errorMessage, CancellationToken cancellationToken = default)
         {
             await using var cn = new SqlConnection(_connectionString);
             await cn.OpenAsync(cancellationToken);
@@ -305,7 +306,7 @@ SELECT
 FROM dbo.Modules m
 WHERE m.IMEI = @Imei;", cn);
 
-            cmd.Parameters.Add("@EtatProduction", SqlDbType.NVarChar, 50).Value = "ERREUR_PRODUCTION";
+            cmd.Parameters.Add("@EtatProduction", SqlDbType.NVarChar, 50).Value = ModuleStates.ErreurProduction;
 
             cmd.Parameters.Add("@Action", SqlDbType.NVarChar, 50).Value = "PRODUCTION_ERROR";
             cmd.Parameters.Add("@Resultat", SqlDbType.NVarChar, 20).Value = "ERREUR";
@@ -428,7 +429,7 @@ WHERE m.IMEI = @Imei;", cn);
             // A whitespace-only detail is sent as NULL, so the SQL leaves out the "| Detail="
             // segment entirely.
             cmd.Parameters.Add("@Detail", SqlDbType.NVarChar, -1).Value =
-                string.IsNullOrWhiteSpace(detail) ? (object)DBNull.Value : detail;
+                string.IsNullOrWhiteSpace(detail) ? DBNull.Value : detail;
 
             await cmd.ExecuteNonQueryAsync(cancellationToken);
         }

@@ -168,7 +168,7 @@ namespace KayakAudioguide.Services
 
                     try
                     {
-                        await _repository.TrySetModuleProductionErrorAsync(
+                        await _repository.SetModuleProductionErrorAsync(
                             task.Module.Imei,
                             task.Module.Firmware,
                             ex.Message,

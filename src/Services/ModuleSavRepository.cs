@@ -259,8 +259,7 @@ THEN CAST(1 AS bit) ELSE CAST(0 AS bit) END;",
                 cn);
 
             cmd.Parameters.Add("@Imei", SqlDbType.NVarChar, 30).Value = imei.Trim();
-            var result = await cmd.ExecuteScalarAsync(ct);
-            return Convert.ToBoolean(result);
+            return Convert.ToBoolean(await cmd.ExecuteScalarAsync(ct));
         }
 
         private async Task EnsureSchemaAsync(SqlConnection cn, CancellationToken ct)

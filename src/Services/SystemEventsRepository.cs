@@ -77,7 +77,7 @@ VALUES
         cmd.Parameters.Add("@EventUtc", SqlDbType.DateTime2).Value = eventUtc ?? DateTime.UtcNow;
         // Required text is trimmed and then cut to the column width. For example, a 250-character
         // title is stored as its first 200 characters.
-        cmd.Parameters.Add("@EventType", SqlDbType.NVarChar, 50).Value = Normalize(eventType, 50);
+        cmd.Parameters.Add("@EventType", SqlDbType.NVarChar, 50).Value = TrimToMaxLength(eventType, 50);
         // A blank or unrecognised severity is stored as INFO, so the column never holds NULL or
         // free text.
         cmd.Parameters.Add("@Severity", SqlDbType.NVarChar, 20).Value = NormalizeSeverity(severity);
@@ -85,11 +85,10 @@ VALUES
         cmd.Parameters.Add("@ModuleImei", SqlDbType.NVarChar, 30).Value = DbValue(moduleImei);
         cmd.Parameters.Add("@ProjectId", SqlDbType.NVarChar, 100).Value = DbValue(projectId);
         cmd.Parameters.Add("@UserName", SqlDbType.NVarChar, 100).Value = DbValue(userName);
-        cmd.Parameters.Add("@Title", SqlDbType.NVarChar, 200).Value = Normalize(title, 200);
+        cmd.Parameters.Add("@Title", SqlDbType.NVarChar, 200).Value = TrimToMaxLength(title, 200);
         cmd.Parameters.Add("@Details", SqlDbType.NVarChar, -1).Value = DbValue(details);
 
-        var eventId = await cmd.ExecuteScalarAsync(ct);
-        return Convert.ToInt64(eventId);
+        return Convert.ToInt64(await cmd.ExecuteScalarAsync(ct));
     }
 
     public async Task<IReadOnlyList<SystemEventModel>> GetEventsAsync(
@@ -217,7 +216,7 @@ IF NOT EXISTS (SELECT 1 FROM sys.indexes WHERE object_id = OBJECT_ID(N'dbo.Syste
         return normalized is SeverityWarning or SeverityError ? normalized : SeverityInfo;
     }
 
-    private static string Normalize(string value, int maxLength)
+    private static string TrimToMaxLength(string value, int maxLength)
     {
         var normalized = value.Trim();
         return normalized.Length <= maxLength ? normalized : normalized[..maxLength];
